@@ -318,6 +318,34 @@ namespace AlvaTro.Windows.Stock.Primitives
         protected virtual void DrawTicks() { }
 
         /// <summary>
+        /// Draws a tick line from (x1, y1) to (x2, y2) in the axis stroke.
+        /// </summary>
+        protected void AddTick(double x1, double y1, double x2, double y2)
+        {
+            ContentCanvas.Children.Add(new Line { X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, Stroke = Stroke, StrokeThickness = StrokeThickness / 2 });
+        }
+
+        /// <summary>
+        /// Adds a value label so that the point at fractions (fx, fy) of its size lies on 'at'; for
+        /// example (1, 0.5) puts the middle of its right edge there.
+        /// </summary>
+        protected void AddValue(string text, Point at, double fx, double fy)
+        {
+            TextBlock label = new TextBlock
+            {
+                Text = text,
+                Foreground = ValuesForeground ?? Foreground,
+                Background = ValuesBackground,
+                FontSize = double.IsNaN(ValuesFontSize) ? FontSize : ValuesFontSize,
+                RenderTransform = new RotateTransform(ValuesRotationAngle)
+            };
+            label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            Canvas.SetLeft(label, at.X - fx * label.DesiredSize.Width);
+            Canvas.SetTop(label, at.Y - fy * label.DesiredSize.Height);
+            ContentCanvas.Children.Add(label);
+        }
+
+        /// <summary>
         /// Assigned from inside this assembly; it is never set by this class itself.
         /// </summary>
         public Chart Chart { get; internal set; }

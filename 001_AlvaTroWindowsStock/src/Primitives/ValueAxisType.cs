@@ -6,6 +6,10 @@ namespace AlvaTro.Windows.Stock.Primitives
     public enum ValueAxisType
     {
         /// <summary>
+        /// Determines a plain, unstacked axis type (the default).
+        /// </summary>
+        Normal,
+        /// <summary>
         /// Determines linear axis type.
         /// </summary>
         Linear,

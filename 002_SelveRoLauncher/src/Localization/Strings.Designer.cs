@@ -334,6 +334,12 @@ namespace SelveRo.Launcher.Localization {
             }
         }
         
+        public static string GEN_NewPortfolio {
+            get {
+                return ResourceManager.GetString("GEN_NewPortfolio", resourceCulture);
+            }
+        }
+        
         public static string GEN_Odd {
             get {
                 return ResourceManager.GetString("GEN_Odd", resourceCulture);
@@ -409,6 +415,12 @@ namespace SelveRo.Launcher.Localization {
         public static string GEN_PeriodFormatSecond {
             get {
                 return ResourceManager.GetString("GEN_PeriodFormatSecond", resourceCulture);
+            }
+        }
+        
+        public static string GEN_Portfolio {
+            get {
+                return ResourceManager.GetString("GEN_Portfolio", resourceCulture);
             }
         }
         
@@ -712,6 +724,12 @@ namespace SelveRo.Launcher.Localization {
             }
         }
         
+        public static string MSG_EnterTheName {
+            get {
+                return ResourceManager.GetString("MSG_EnterTheName", resourceCulture);
+            }
+        }
+        
         public static string MSG_EnterThePassword {
             get {
                 return ResourceManager.GetString("MSG_EnterThePassword", resourceCulture);
@@ -733,6 +751,12 @@ namespace SelveRo.Launcher.Localization {
         public static string MSG_InvalidLoginOrPassword {
             get {
                 return ResourceManager.GetString("MSG_InvalidLoginOrPassword", resourceCulture);
+            }
+        }
+        
+        public static string MSG_InvalidPortfolioPositions {
+            get {
+                return ResourceManager.GetString("MSG_InvalidPortfolioPositions", resourceCulture);
             }
         }
         
