@@ -1,0 +1,11 @@
+using System;
+using System.IO;
+using SelveRo.Launcher.Controllers;
+
+namespace SelveRo.Launcher
+{
+    class LogFile
+    {
+        public string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), BrandingController.BrandName, "SelveRo.Launcher.log");
+    }
+}
