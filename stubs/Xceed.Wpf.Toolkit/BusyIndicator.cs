@@ -1,5 +1,5 @@
 // Small stand-in for the Xceed WPF toolkit controls the launcher uses: BusyIndicator shows
-// BusyContent over its Content while IsBusy is true (template in Themes/Generic.xaml).
+// a progress bar over its Content while IsBusy is true (template in Themes/Generic.xaml).
 using System.Windows;
 using System.Windows.Controls;
 
@@ -9,8 +9,6 @@ namespace Xceed.Wpf.Toolkit
     {
         public static readonly DependencyProperty IsBusyProperty =
             DependencyProperty.Register(nameof(IsBusy), typeof(bool), typeof(BusyIndicator), new PropertyMetadata(false));
-        public static readonly DependencyProperty BusyContentProperty =
-            DependencyProperty.Register(nameof(BusyContent), typeof(object), typeof(BusyIndicator), new PropertyMetadata("Please wait..."));
 
         static BusyIndicator()
         {
@@ -18,6 +16,5 @@ namespace Xceed.Wpf.Toolkit
         }
 
         public bool IsBusy { get => (bool)GetValue(IsBusyProperty); set => SetValue(IsBusyProperty, value); }
-        public object BusyContent { get => GetValue(BusyContentProperty); set => SetValue(BusyContentProperty, value); }
     }
 }

@@ -35,14 +35,14 @@ namespace SelveRo.Launcher.Windows
         {
             this.Loaded -= new RoutedEventHandler(BinaryPortfolioTradingItemWindow_Loaded);
             this.comboboxSymbol.ItemsSource = _symbols;
-            // Index 0 stands for Call and index 1 for Put; this order must match the mappings in
+            // Index 0 stands for Up and index 1 for Down; this order must match the mappings in
             // the Loaded handler and the PortfolioTradingItem getter.
             this.comboboxType.Items.Add(Localization.Strings.GEN_Up);
             this.comboboxType.Items.Add(Localization.Strings.GEN_Down);
             if (_portfolioTradingItem != null)
             {
                 this.comboboxSymbol.SelectedItem = _portfolioTradingItem.Symbol;
-                this.comboboxType.SelectedIndex = (_portfolioTradingItem.PositionType == BinaryPositionType.Call) ? 0 : 1;
+                this.comboboxType.SelectedIndex = (_portfolioTradingItem.PositionType == BinaryPositionType.Up) ? 0 : 1;
                 this.updownInvestment.Value = _portfolioTradingItem.Investment;
             }
             else
@@ -66,7 +66,7 @@ namespace SelveRo.Launcher.Windows
                 {
                     Symbol = (string)this.comboboxSymbol.SelectedItem,
                     PositionType =
-                        (this.comboboxType.SelectedIndex == 0) ? BinaryPositionType.Call : BinaryPositionType.Put,
+                        (this.comboboxType.SelectedIndex == 0) ? BinaryPositionType.Up : BinaryPositionType.Down,
                     Investment = this.updownInvestment.Value.Value
                 };
             }

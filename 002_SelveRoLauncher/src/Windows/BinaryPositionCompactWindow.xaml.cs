@@ -9,7 +9,7 @@ using TradePlatformAdapter.Objects;
 using SelveRo.Launcher.Controllers;
 using SelveRo.Launcher.Localization;
 using SelveRo.Launcher.Model;
-using DradaRex.Terminal.Controls.TickChart;
+using static FxLite.Terminal.Controls.TickChart;
 using System.Windows.Media;
 
 namespace SelveRo.Launcher.Windows
@@ -100,7 +100,7 @@ namespace SelveRo.Launcher.Windows
                 }
             }
 
-            if (ApplicationController.Instance.ConnectionStatus == PlatformClientStatus.LoggedIn)
+            if (ApplicationController.Instance.ConnectionStatus == ServerConnectionStatus.Connected)
             {
                 InitializeBinarySymbols();
                 InitializeTimeSync();
@@ -134,7 +134,7 @@ namespace SelveRo.Launcher.Windows
 
             SwitchToViewPosition(positionId);
 
-            if (ApplicationController.Instance.ConnectionStatus == PlatformClientStatus.LoggedIn)
+            if (ApplicationController.Instance.ConnectionStatus == ServerConnectionStatus.Connected)
             {
                 InitializeTimeSync();
             }
@@ -680,7 +680,7 @@ namespace SelveRo.Launcher.Windows
         private int GetPayoutPercent(BinaryExpirationModel expirationModel)
         {
             // Only fixed expirations carry a payout percent; every other type shows 0.
-            if (expirationModel.ExpirationType == ExpirationType.Fixed)
+            if (expirationModel.ExpirationType == BinaryExpirationType.Binary)
             {
                 return expirationModel.BinaryExpiration.Profit;
             }
@@ -728,7 +728,7 @@ namespace SelveRo.Launcher.Windows
 
         private void buttonBuyRange_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            OpenPosition(BinaryPositionType.RangeBuy);
+            OpenPosition(BinaryPositionType.Range);
         }
 
         private async void buttonClosePosition_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -797,7 +797,7 @@ namespace SelveRo.Launcher.Windows
                 return;
             }
 
-            if (positionType != BinaryPositionType.RangeBuy)
+            if (positionType != BinaryPositionType.Range)
             {
                 if (comboboxOrderType.SelectedIndex == 0)
                 {
@@ -984,7 +984,7 @@ namespace SelveRo.Launcher.Windows
                 // ManualCloseFreezeTime seconds after open and the last ManualCloseFreezeTime
                 // seconds before expiry. Both windows are measured in server time. A freeze time
                 // of 0 disables this check.
-                if (_tradeModel.PositionInfo.ManualCloseMode != ManualCloseMode.NotAllowed
+                if (_tradeModel.PositionInfo.ManualCloseMode != ManualCloseMode.Disabled
                     && _tradeModel.PositionInfo.ManualCloseFreezeTime > 0
                     && ((DateTime.UtcNow.AddSeconds(_serverTimeDiff)) - _tradeModel.PositionInfo.OpenTime < TimeSpan.FromSeconds(_tradeModel.PositionInfo.ManualCloseFreezeTime)
                         || _tradeModel.PositionInfo.ExpireTime - (DateTime.UtcNow.AddSeconds(_serverTimeDiff)) < TimeSpan.FromSeconds(_tradeModel.PositionInfo.ManualCloseFreezeTime)))
@@ -994,7 +994,7 @@ namespace SelveRo.Launcher.Windows
                 }
                 else
                 {
-                    if (_tradeModel.PositionInfo.ManualCloseMode == ManualCloseMode.Loss)
+                    if (_tradeModel.PositionInfo.ManualCloseMode == ManualCloseMode.FixedCommission)
                     {
                         buttonClosePosition.Visibility = Visibility.Visible;
                         textblockWinLoss.Visibility = Visibility.Visible;
@@ -1005,7 +1005,7 @@ namespace SelveRo.Launcher.Windows
                         textblockWinLoss.Text = string.Format("{0}: {1:N2}", Strings.GEN_LOSS, commissionSum);
                         textblockWinLoss.Foreground = Brushes.Red;
                     }
-                    else if (_tradeModel.PositionInfo.ManualCloseMode == ManualCloseMode.WinLoss)
+                    else if (_tradeModel.PositionInfo.ManualCloseMode == ManualCloseMode.DynamicCommission)
                     {
                         buttonClosePosition.Visibility = Visibility.Visible;
                         textblockWinLoss.Visibility = Visibility.Visible;

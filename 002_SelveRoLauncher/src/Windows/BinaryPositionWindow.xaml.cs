@@ -18,7 +18,6 @@ using SelveRo.Proxy;
 using SelveRo.Launcher.Localization;
 using SelveRo.Launcher.Model;
 using SelveRo.Launcher.Controllers;
-using SelveRo.Launcher.Management;
 using SelveRo.Launcher.Controls;
 
 namespace SelveRo.Launcher.Windows
@@ -550,7 +549,7 @@ namespace SelveRo.Launcher.Windows
                     {
                         if (positionTypes != null)
                         {
-                            if (positionTypes.Contains(BinaryPositionType.UpDown))
+                            if (positionTypes.Contains(BinaryPositionType.Up))
                             {
                                 comboboxBinaryGameType.Items.Add(BinaryGameType.UpDown);
                             }
@@ -940,7 +939,7 @@ namespace SelveRo.Launcher.Windows
 
         int GetPayoutPercent(BinaryExpirationModel expirationModel)
         {
-            if (expirationModel.ExpirationType == BinaryExpirationType.Entry)
+            if (expirationModel.ExpirationType == BinaryExpirationType.Binary)
             {
                 return expirationModel.BinaryExpiration.Profit;
             }
@@ -986,7 +985,7 @@ namespace SelveRo.Launcher.Windows
             switch (GetCurrentBinaryGameType())
             {
                 case BinaryGameType.UpDown:
-                    OpenPosition(BinaryPositionType.UpDown);
+                    OpenPosition(BinaryPositionType.Up);
                     break;
                 case BinaryGameType.EvenOdd:
                     OpenPosition(BinaryPositionType.Even);
@@ -1002,7 +1001,7 @@ namespace SelveRo.Launcher.Windows
             switch (GetCurrentBinaryGameType())
             {
                 case BinaryGameType.UpDown:
-                    OpenPosition(BinaryPositionType.UpDownPut);
+                    OpenPosition(BinaryPositionType.Down);
                     break;
                 case BinaryGameType.EvenOdd:
                     OpenPosition(BinaryPositionType.Odd);
@@ -1050,7 +1049,8 @@ namespace SelveRo.Launcher.Windows
                         {
                             if (errorMessage == null)
                             {
-                                InitializePosition(_positionInfo.MTPositionId);
+                                _positionInfo = null;
+                                InitializePosition(_positionId);
                             }
                             else
                             {
@@ -1437,7 +1437,7 @@ namespace SelveRo.Launcher.Windows
                             roundProgress.TotalSeconds = (int)(_positionInfo.ExpireTime - _positionInfo.OpenTime).TotalSeconds;
                             roundProgress.CurrentSeconds = roundProgress.TotalSeconds;
 
-                            if (_positionInfo.ManualCloseMode != ManualCloseMode.None)
+                            if (_positionInfo.ManualCloseMode != ManualCloseMode.Disabled)
                             {
                                 UpdateCloseNowButtonContent();
                             }
@@ -1517,7 +1517,7 @@ namespace SelveRo.Launcher.Windows
 
         void UpdateCloseNowButtonContent()
         {
-            if (_positionInfo.ManualCloseMode != ManualCloseMode.None && _positionInfo.ManualCloseFreezeTime > 0)
+            if (_positionInfo.ManualCloseMode != ManualCloseMode.Disabled && _positionInfo.ManualCloseFreezeTime > 0)
             {
                 DateTime dtNow = DateTime.UtcNow.AddSeconds(_serverTimeDiff);
 
@@ -1532,7 +1532,7 @@ namespace SelveRo.Launcher.Windows
                 }
             }
 
-            if (_positionInfo.ManualCloseMode == ManualCloseMode.ByLoss)
+            if (_positionInfo.ManualCloseMode == ManualCloseMode.FixedCommission)
             {
                 buttonClosePosition.Visibility = Visibility.Visible;
                 textblockWinLoss.Visibility = Visibility.Visible;
@@ -1544,7 +1544,7 @@ namespace SelveRo.Launcher.Windows
                 textblockWinLoss.Text = String.Format("{0}: {1:N2}", Strings.GEN_LOSS, commission);
                 textblockWinLoss.Foreground = Brushes.Red;
             }
-            else if (_positionInfo.ManualCloseMode == ManualCloseMode.Slide)
+            else if (_positionInfo.ManualCloseMode == ManualCloseMode.DynamicCommission)
             {
                 buttonClosePosition.Visibility = Visibility.Visible;
                 textblockWinLoss.Visibility = Visibility.Visible;
@@ -1633,14 +1633,14 @@ namespace SelveRo.Launcher.Windows
 
             switch (_positionInfo.PositionType)
             {
-                case BinaryPositionType.UpDown:
+                case BinaryPositionType.Up:
                     // Prices within 0.000005 of the open price count as a draw, which gives null.
                     if (Math.Abs(_currentPrice - _positionInfo.OpenPrice) < 0.000005)
                     {
                         return null;
                     }
                     return _currentPrice > _positionInfo.OpenPrice;
-                case BinaryPositionType.UpDownPut:
+                case BinaryPositionType.Down:
                     if (Math.Abs(_currentPrice - _positionInfo.OpenPrice) < 0.000005)
                     {
                         return null;
@@ -1685,9 +1685,9 @@ namespace SelveRo.Launcher.Windows
         {
             switch (positionType)
             {
-                case BinaryPositionType.UpDown:
+                case BinaryPositionType.Up:
                     return Strings.GEN_Up;
-                case BinaryPositionType.UpDownPut:
+                case BinaryPositionType.Down:
                     return Strings.GEN_Down;
                 case BinaryPositionType.Big:
                     return Strings.GEN_Big;

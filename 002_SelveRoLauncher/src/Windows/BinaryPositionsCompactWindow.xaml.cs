@@ -81,7 +81,7 @@ namespace SelveRo.Launcher.Windows
 
             // While disconnected, no data is loaded and the window closes itself about two seconds
             // after it is shown.
-            if (ApplicationController.Instance.ConnectionStatus == Enums.ConnectionStatus.Connected)
+            if (ApplicationController.Instance.ConnectionStatus == ServerConnectionStatus.Connected)
             {
                 InitializeTimeSync();
 

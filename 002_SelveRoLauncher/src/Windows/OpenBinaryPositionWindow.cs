@@ -11,7 +11,6 @@ using SelveRo.Launcher.Localization;
 using SelveRo.Launcher.Model;
 using SelveRo.Proxy;
 using System.Windows.Threading;
-using SelveRo.Launcher.Service;
 using System.ServiceModel;
 using AlvaTro.Windows.Stock.Data;
 
@@ -36,7 +35,7 @@ namespace SelveRo.Launcher.Windows
         /// back by the 5-second throttle.
         /// </summary>
         DateTime _lastExpirationsRefreshTime;
-        int _positionId;
+        ulong _positionId;
         /// <summary>
         /// Server clock minus local UTC clock, in whole seconds. It stays 0 until
         /// InitializeTimeSync finishes, and also if that sync fails.
@@ -148,7 +147,7 @@ namespace SelveRo.Launcher.Windows
             textblockAsset.Text = symbol;
             textblockAsset2.Text = symbol;
 
-            if (ApplicationController.Instance.ConnectionStatus == Service.ConnectionStatus.Connected)
+            if (ApplicationController.Instance.ConnectionStatus == ServerConnectionStatus.Connected)
             {
                 InitializeExpirations();
                 InitializeInvestment();
@@ -343,7 +342,7 @@ namespace SelveRo.Launcher.Windows
                         {
                             if (positions != null)
                             {
-                                if (positions.Contains(BinaryPositionType.Call))
+                                if (positions.Contains(BinaryPositionType.Up))
                                 {
                                     comboboxBinaryGameType.Items.Add(BinaryGameType.UpDown);
                                 }
@@ -544,14 +543,14 @@ namespace SelveRo.Launcher.Windows
         }
 
         /// <summary>
-        /// The same left button opens Call, Even or Big depending on the game type. The right
+        /// The same left button opens Up, Even or Big depending on the game type. The right
         /// button opens the opposite side.
         /// </summary>
         private void buttonCall_Click(object sender, RoutedEventArgs e)
         {
             switch (GetCurrentBinaryGameType())
             {
-                case BinaryGameType.UpDown: OpenPosition(BinaryPositionType.Call); break;
+                case BinaryGameType.UpDown: OpenPosition(BinaryPositionType.Up); break;
                 case BinaryGameType.EvenOdd: OpenPosition(BinaryPositionType.Even); break;
                 case BinaryGameType.BigSmall: OpenPosition(BinaryPositionType.Big); break;
             }
@@ -561,7 +560,7 @@ namespace SelveRo.Launcher.Windows
         {
             switch (GetCurrentBinaryGameType())
             {
-                case BinaryGameType.UpDown: OpenPosition(BinaryPositionType.Put); break;
+                case BinaryGameType.UpDown: OpenPosition(BinaryPositionType.Down); break;
                 case BinaryGameType.EvenOdd: OpenPosition(BinaryPositionType.Odd); break;
                 case BinaryGameType.BigSmall: OpenPosition(BinaryPositionType.Small); break;
             }
@@ -666,7 +665,7 @@ namespace SelveRo.Launcher.Windows
             // Early close is hidden during the freeze window at both ends of the position.
             // Example: a 60 s option with a 10 s freeze can only be closed early between 10 s and
             // 50 s.
-            if (_positionInfo.ManualCloseMode != ManualCloseMode.None && _positionInfo.ManualCloseFreezeTime > 0)
+            if (_positionInfo.ManualCloseMode != ManualCloseMode.Disabled && _positionInfo.ManualCloseFreezeTime > 0)
             {
                 // Despite its name, localTime is server time.
                 DateTime localTime = DateTime.UtcNow.AddSeconds(_serverTimeDiff);
@@ -680,7 +679,7 @@ namespace SelveRo.Launcher.Windows
                 }
             }
 
-            if (_positionInfo.ManualCloseMode == ManualCloseMode.Fixed)
+            if (_positionInfo.ManualCloseMode == ManualCloseMode.FixedCommission)
             {
                 buttonClosePosition.Visibility = Visibility.Visible;
                 textblockWinLoss.Visibility = Visibility.Visible;
@@ -693,7 +692,7 @@ namespace SelveRo.Launcher.Windows
                 textblockWinLoss.Text = String.Format("{0}: {1:N2}", Strings.GEN_LOSS, closeCommissionValue);
                 textblockWinLoss.Foreground = System.Windows.Media.Brushes.Red;
             }
-            else if (_positionInfo.ManualCloseMode == ManualCloseMode.FloatSinus)
+            else if (_positionInfo.ManualCloseMode == ManualCloseMode.DynamicCommission)
             {
                 buttonClosePosition.Visibility = Visibility.Visible;
                 textblockWinLoss.Visibility = Visibility.Visible;
@@ -823,7 +822,7 @@ namespace SelveRo.Launcher.Windows
                             roundProgress.TotalSeconds = (int)(_positionInfo.ExpireTime - _positionInfo.OpenTime).TotalSeconds;
                             roundProgress.CurrentSeconds = roundProgress.TotalSeconds;
 
-                            if (_positionInfo.ManualCloseMode != ManualCloseMode.None)
+                            if (_positionInfo.ManualCloseMode != ManualCloseMode.Disabled)
                             {
                                 UpdateCloseNowButtonContent();
                             }
@@ -960,7 +959,7 @@ namespace SelveRo.Launcher.Windows
 
             switch (_positionInfo.PositionType)
             {
-                case BinaryPositionType.Call:
+                case BinaryPositionType.Up:
                     {
                         // Prices closer than this tolerance count as equal, which gives a draw.
                         if (Math.Abs(_currentPrice - _positionInfo.OpenPrice) < 0.000005)
@@ -970,7 +969,7 @@ namespace SelveRo.Launcher.Windows
                         else
                             return false;
                     }
-                case BinaryPositionType.Put:
+                case BinaryPositionType.Down:
                     {
                         if (Math.Abs(_currentPrice - _positionInfo.OpenPrice) < 0.000005)
                             return null;
@@ -1032,8 +1031,8 @@ namespace SelveRo.Launcher.Windows
         {
             switch (positionType)
             {
-                case BinaryPositionType.Call: return Strings.GEN_Up;
-                case BinaryPositionType.Put: return Strings.GEN_Down;
+                case BinaryPositionType.Up: return Strings.GEN_Up;
+                case BinaryPositionType.Down: return Strings.GEN_Down;
                 case BinaryPositionType.Big: return Strings.GEN_Big;
                 case BinaryPositionType.Small: return Strings.GEN_Small;
                 case BinaryPositionType.Even: return Strings.GEN_Even;
