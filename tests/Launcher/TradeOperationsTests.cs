@@ -67,7 +67,8 @@ namespace SelveRo.Tests
             var sub = masters[0].SubTransactions[0];
             var data = positions.Single(p => p.Login == sub.MTLogin && p.OrderId == sub.OrderId);
             Assert.Equal(sub.Symbol, data.Symbol);
-            Assert.Equal(sub.ClosePrice, data.CurrentPrice);
+            Assert.Equal(sub.OpenPrice, data.OpenPrice);
+            Assert.Equal(sub.Volume, data.Volume);
         }
 
         [Fact]
