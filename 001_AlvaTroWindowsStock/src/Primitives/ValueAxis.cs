@@ -93,7 +93,8 @@ namespace AlvaTro.Windows.Stock.Primitives
             Step = (n <= 1 ? 1 : n <= 2 ? 2 : n <= 5 ? 5 : 10) * magnitude;
             CalculatedMinimum = Math.Floor(min / Step) * Step;
             CalculatedMaximum = Math.Ceiling(max / Step) * Step;
-            GridCount = (int)Math.Round((CalculatedMaximum - CalculatedMinimum) / Step);
+            // An axis with no graphs draws no grid lines or values.
+            GridCount = Graphs.Count == 0 ? -1 : (int)Math.Round((CalculatedMaximum - CalculatedMinimum) / Step);
             MinReal = IsLogarithmic && CalculatedMinimum <= 0 ? list.Where(v => v > 0).DefaultIfEmpty(Step).Min() : CalculatedMinimum;
         }
 

@@ -43,7 +43,11 @@ namespace SelveRo.Launcher.Proxy
             var window = Application.Current.MainWindow;
             window.ShowInTaskbar = true;
             window.Show();
-            window.WindowState = WindowState.Normal;
+            // On the first request Loaded comes after Show and minimizes the window; this handler runs after that one.
+            if (window.IsLoaded)
+                window.WindowState = WindowState.Normal;
+            else
+                window.Loaded += delegate { window.WindowState = WindowState.Normal; };
             window.Activate();
         });
 

@@ -785,6 +785,8 @@ namespace SelveRo.Launcher.Windows
                 // range.
                 updownPriceMax.Value = price + _symbolInfo.PointSize * 15;
                 updownPriceMin.Value = price + _symbolInfo.PointSize * 5; 
+                // The max handler returned early while min was still empty.
+                updownPriceMax_ValueChanged(null, null);
             }
         }
 
@@ -1649,25 +1651,24 @@ namespace SelveRo.Launcher.Windows
                 case BinaryPositionType.Big:
                     // The check uses the last shown digit of the price. With precision 5, the bid
                     // 1.23457 scales to 12345.7, so the digit is 7, which counts as big.
-                    // Floating-point error can shift this digit by one.
                     double multiply = Math.Pow(10, _symbolInfo.Precision - 1);
                     double currentPoint = _currentPrice * multiply;
-                    int lastDigit = (int)((currentPoint - (int)currentPoint) * 10);
+                    int lastDigit = (int)Math.Round((currentPoint - (int)currentPoint) * 10) % 10;
                     return lastDigit >= 5;
                 case BinaryPositionType.Small:
                     multiply = Math.Pow(10, _symbolInfo.Precision - 1);
                     currentPoint = _currentPrice * multiply;
-                    lastDigit = (int)((currentPoint - (int)currentPoint) * 10);
+                    lastDigit = (int)Math.Round((currentPoint - (int)currentPoint) * 10) % 10;
                     return lastDigit < 5;
                 case BinaryPositionType.Even:
                     multiply = Math.Pow(10, _symbolInfo.Precision);
-                    // Parity uses the price truncated to whole points. With precision 5, the bid
+                    // Parity uses the price rounded to whole points. With precision 5, the bid
                     // 1.23457 gives 123457, which is odd.
-                    currentPoint = (int)(_currentPrice * multiply);
+                    currentPoint = (int)Math.Round(_currentPrice * multiply);
                     return currentPoint % 2 == 0;
                 case BinaryPositionType.Odd:
                     multiply = Math.Pow(10, _symbolInfo.Precision);
-                    currentPoint = (int)(_currentPrice * multiply);
+                    currentPoint = (int)Math.Round(_currentPrice * multiply);
                     return currentPoint % 2 != 0;
                 case BinaryPositionType.Range:
                     // The range includes both bounds.

@@ -985,7 +985,7 @@ namespace SelveRo.Launcher.Windows
                         // Small.
                         double shift = Math.Pow(10, _symbolInfo.Precision - 1);
                         double rate = _currentPrice * shift;
-                        int lastDigit = (int)((rate - ((int)rate)) * 10);
+                        int lastDigit = (int)Math.Round((rate - ((int)rate)) * 10) % 10;
                         if (lastDigit >= 5)
                             return true;
                         else
@@ -995,7 +995,7 @@ namespace SelveRo.Launcher.Windows
                     {
                         double shift = Math.Pow(10, _symbolInfo.Precision - 1);
                         double rate = _currentPrice * shift;
-                        int lastDigit = (int)((rate - ((int)rate)) * 10);
+                        int lastDigit = (int)Math.Round((rate - ((int)rate)) * 10) % 10;
                         if (lastDigit < 5)
                             return true;
                         else
@@ -1007,7 +1007,7 @@ namespace SelveRo.Launcher.Windows
                         // and 1.23457 give 123457, which is odd. Neither this check nor Big/Small
                         // ever returns a draw.
                         double shift = Math.Pow(10, _symbolInfo.Precision);
-                        int ratePips = (int)(_currentPrice * shift);
+                        int ratePips = (int)Math.Round(_currentPrice * shift);
                         if (ratePips % 2 == 0)
                             return true;
                         else
@@ -1016,7 +1016,7 @@ namespace SelveRo.Launcher.Windows
                 case BinaryPositionType.Odd:
                     {
                         double shift = Math.Pow(10, _symbolInfo.Precision);
-                        int ratePips = (int)(_currentPrice * shift);
+                        int ratePips = (int)Math.Round(_currentPrice * shift);
                         if (ratePips % 2 != 0)
                             return true;
                         else

@@ -501,7 +501,7 @@ namespace SelveRo.Launcher.Windows
                     // give 12345.7, so the digit is 7. Big wins on 5–9, Small wins on 0–4.
                     double powBig = Math.Pow(10, _symbolInfo.Precision - 1);
                     double currentPriceBig = _currentPrice * powBig;
-                    int decimalPartBig = (int)((currentPriceBig - ((int)currentPriceBig)) * 10);
+                    int decimalPartBig = (int)Math.Round((currentPriceBig - ((int)currentPriceBig)) * 10) % 10;
                     if (decimalPartBig >= 5)
                     {
                         return true;
@@ -513,7 +513,7 @@ namespace SelveRo.Launcher.Windows
                 case BinaryPositionType.Small:
                     double powSmall = Math.Pow(10, _symbolInfo.Precision - 1);
                     double currentPriceSmall = _currentPrice * powSmall;
-                    int decimalPartSmall = (int)((currentPriceSmall - ((int)currentPriceSmall)) * 10);
+                    int decimalPartSmall = (int)Math.Round((currentPriceSmall - ((int)currentPriceSmall)) * 10) % 10;
                     if (decimalPartSmall < 5)
                     {
                         return true;
@@ -526,7 +526,7 @@ namespace SelveRo.Launcher.Windows
                     // Takes the price as an integer of last-digit units. Example: 1.23457 at
                     // precision 5 gives 123457, which is odd.
                     double powEven = Math.Pow(10, _symbolInfo.Precision);
-                    int decimalPartEven = (int)(_currentPrice * powEven);
+                    int decimalPartEven = (int)Math.Round(_currentPrice * powEven);
                     if (decimalPartEven % 2 == 0)
                     {
                         return true;
@@ -538,7 +538,7 @@ namespace SelveRo.Launcher.Windows
 
                 case BinaryPositionType.Odd:
                     double powOdd = Math.Pow(10, _symbolInfo.Precision);
-                    int decimalPartOdd = (int)(_currentPrice * powOdd);
+                    int decimalPartOdd = (int)Math.Round(_currentPrice * powOdd);
                     if (decimalPartOdd % 2 != 0)
                     {
                         return true;
