@@ -8,7 +8,7 @@ namespace TradePlatformAdapter.Adapters
     /// <summary>
     /// The trading server's calls. Account-scoped calls act for the account last logged in with
     /// Login. Position ids are the MetaTrader ids (MTPositionId, MTOrderId, OrderId); periods are
-    /// in seconds. Refusals are FaultException&lt;ServiceFaultInfo&gt; carrying a message key.
+    /// in seconds. Refusals are FaultException&lt;ServiceFaultInfo&gt; carrying readable text.
     /// </summary>
     [ServiceContract]
     public interface ITradePlatformService

@@ -76,7 +76,7 @@ namespace TradePlatformAdapter.Objects
     }
 
     /// <summary>
-    /// Message is a key of the launcher's localized strings, e.g. MSG_InvalidSymbol.
+    /// Message is the refusal's readable text, e.g. "Invalid symbol.".
     /// </summary>
     [DataContract]
     public class ServiceFaultInfo

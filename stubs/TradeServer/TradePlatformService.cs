@@ -1,6 +1,7 @@
 // Stand-in for the trading server, which cannot be had: the service's state (symbols, payouts,
 // accounts and MAT positions from TradeServer.xml, moving prices, positions, orders, portfolios)
-// and the calls on it. Times are kept in UTC; ranges given in server time are shifted by TimeZone.
+// and the calls on it. Times are kept in UTC; closed-position ranges given in server time are
+// shifted by TimeZone. Refusals carry the readable text that the data file gives for their key.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -53,6 +54,7 @@ namespace TradeServer
         readonly List<BinaryPortfolioTradingInfo> _portfolios = new List<BinaryPortfolioTradingInfo>();
         readonly List<MasterTransactionInfo> _mat = new List<MasterTransactionInfo>();
         readonly List<LogItemInfo> _log = new List<LogItemInfo>();
+        readonly Dictionary<string, string> _refusals = new Dictionary<string, string>();
         ulong _nextId = 10000;
 
         public TradePlatformService(XElement data)
@@ -65,6 +67,8 @@ namespace TradeServer
             _freezeTime = (int)data.Attribute("ManualCloseFreezeTime");
             _commissionPercent = (double)data.Attribute("ManualCloseCommissionPercent");
             _allocation = (string)data.Element("Allocation");
+            foreach (var e in data.Elements("Refusal"))
+                _refusals.Add((string)e.Attribute("Key"), (string)e.Attribute("Text"));
             foreach (var e in data.Elements("Symbol"))
             {
                 string name = (string)e.Attribute("Name");
@@ -92,6 +96,9 @@ namespace TradeServer
                         RangeOffset = (int)x.Attribute("Offset"), PayoutRangeMin = (int)x.Attribute("PayoutMin"), PayoutRangeMax = (int)x.Attribute("PayoutMax")
                     }).ToArray()
                 };
+                // A symbol with range expirations offers the Range game.
+                if (s.Ranges.Length > 0)
+                    s.Types = s.Types.Union(new[] { BinaryPositionType.Range }).ToArray();
                 _symbols.Add(name, s);
                 SeedHistory(s);
             }
@@ -219,7 +226,11 @@ namespace TradeServer
             _balances[p.Login] += b.Volume + b.Profit;
         }
 
-        static FaultException<ServiceFaultInfo> Fault(string key) => new FaultException<ServiceFaultInfo>(new ServiceFaultInfo { Message = key }, key);
+        FaultException<ServiceFaultInfo> Fault(string key)
+        {
+            string text = _refusals[key];
+            return new FaultException<ServiceFaultInfo>(new ServiceFaultInfo { Message = text }, text);
+        }
 
         ulong Current => _current ?? _firstLogin;
 
@@ -496,7 +507,11 @@ namespace TradeServer
         {
             lock (_lock)
             {
-                var bars = Find(symbol).Bars;
+                // The chart asks for symbols the server does not serve and expects no bars for them.
+                Symbol s;
+                if (symbol == null || !_symbols.TryGetValue(symbol, out s))
+                    return null;
+                var bars = s.Bars;
                 return bars.Skip(Math.Max(0, bars.Count - count))
                     .Select(b => new QuotationInfo { Time = b.Time, Open = b.Open, High = b.High, Low = b.Low, Close = b.Close }).ToArray();
             }
@@ -578,6 +593,15 @@ namespace TradeServer
                     Price(m);
                     foreach (var t in m.SubTransactions)
                         Price(t);
+                }
+                // The master account's open binary positions stand among its MAT positions.
+                if (Current == _firstLogin)
+                {
+                    result = result.Concat(Opened(Mine(_positions).Where(p => p.CloseTime == DateTime.MinValue)).Select(p => new MasterTransactionInfo
+                    {
+                        OrderId = p.MTPositionId, MTLogin = _firstLogin, Symbol = p.Symbol, Command = p.PositionType == BinaryPositionType.Down ? TradeCommand.Sell : TradeCommand.Buy,
+                        Volume = p.Volume, OpenPrice = p.OpenPrice, ClosePrice = p.ClosePrice, Profit = p.Profit, SubTransactions = new TransactionInfoEx[0]
+                    })).ToArray();
                 }
                 return result;
             }
@@ -669,7 +693,7 @@ namespace TradeServer
         public LogItemInfo[] GetMatActivityLog(DateTime from, DateTime to)
         {
             lock (_lock)
-                return _log.Where(l => l.Time >= Utc(from) && l.Time < Utc(to)).ToArray();
+                return _log.Where(l => l.Time >= from && l.Time < to).ToArray();
         }
     }
 }

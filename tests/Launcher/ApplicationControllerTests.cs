@@ -110,12 +110,12 @@ namespace SelveRo.Tests
         }
 
         [Fact]
-        public void RefusalArrivesAsFaultWithItsKeyAndTheChannelStaysUsable()
+        public void RefusalArrivesAsFaultWithReadableTextAndTheChannelStaysUsable()
         {
             var fault = Assert.Throws<FaultException<ServiceFaultInfo>>(() => _controller.OpenBinaryPosition("NOSUCH", 10, 60, BinaryPositionType.Up));
 
-            Assert.Equal("MSG_InvalidSymbol", fault.Detail.Message);
-            Assert.NotEqual("MSG_InvalidSymbol", _controller.GetLocalizedMessage(fault.Detail.Message));
+            Assert.Equal("Invalid symbol.", fault.Detail.Message);
+            Assert.Equal("Invalid symbol.", _controller.GetLocalizedMessage(fault.Detail.Message));
             Assert.NotNull(_controller.GetServerInfo());
         }
 
