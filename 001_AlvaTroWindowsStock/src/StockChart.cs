@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -30,9 +31,15 @@ namespace AlvaTro.Windows.Stock
         private readonly ObservableCollection<Chart> _charts = new ObservableCollection<Chart>();
         private Grid _chartGrid;
         private Scroller _scroller;
-        private bool _groupingInvalid = true, _refreshing, _dateChange, _dragging;
+        private bool _groupingInvalid = true;
+        private bool _refreshing;
+        private bool _dateChange;
+        private bool _dragging;
         private DataGroupingInterval _grouping;
 
+        /// <summary>
+        /// Creates a new instance of the <see cref="StockChart"/>.
+        /// </summary>
         public StockChart()
         {
             DefaultStyleKey = typeof(StockChart);
@@ -40,103 +47,165 @@ namespace AlvaTro.Windows.Stock
             _charts.CollectionChanged += Charts_CollectionChanged;
         }
 
-        private static DependencyProperty Register<T>(string name, T defaultValue, PropertyChangedCallback changed = null)
-        {
-            return DependencyProperty.Register(name, typeof(T), typeof(StockChart), new PropertyMetadata(defaultValue, changed));
-        }
-
-        public static readonly DependencyProperty StartDateProperty = Register("StartDate", DateTime.MinValue, Dates_Changed);
-        public static readonly DependencyProperty EndDateProperty = Register("EndDate", DateTime.MaxValue, Dates_Changed);
-        public static readonly DependencyProperty MainDataSetProperty = Register<DataSet>("MainDataSet", null, MainDataSet_Changed);
-        public static readonly DependencyProperty IsEquallySpacedProperty = Register("IsEquallySpaced", true, (d, e) => ((StockChart)d).Refresh());
-        public static readonly DependencyProperty PeriodSelectorProperty = Register<PeriodSelector>("PeriodSelector", null, PeriodSelector_Changed);
-        public static readonly DependencyProperty BalloonBackgroundProperty = Register<Brush>("BalloonBackground", Brushes.LightYellow);
-        public static readonly DependencyProperty BalloonBorderBrushProperty = Register<Brush>("BalloonBorderBrush", Brushes.Gray);
-        public static readonly DependencyProperty BalloonBorderThicknessProperty = Register("BalloonBorderThickness", new Thickness(1));
-        public static readonly DependencyProperty BalloonCornerRadiusProperty = Register("BalloonCornerRadius", new CornerRadius(4));
-        public static readonly DependencyProperty BalloonForegroundProperty = Register<Brush>("BalloonForeground", Brushes.Black);
-        public static readonly DependencyProperty BalloonFontSizeProperty = Register("BalloonFontSize", double.NaN);
-
+        /// <summary>
+        /// The data sets the charts can show.
+        /// </summary>
         public ObservableCollection<DataSet> DataSets
         {
             get { return _dataSets; }
         }
 
+        /// <summary>
+        /// The charts, stacked one above the other.
+        /// </summary>
         public ObservableCollection<Chart> Charts
         {
             get { return _charts; }
         }
 
         /// <summary>First visible date of every chart.</summary>
+        [Category("Data")]
         public DateTime StartDate
         {
             get { return (DateTime)GetValue(StartDateProperty); }
             set { SetValue(StartDateProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="StartDate"/> dependency property.</summary>
+        public static readonly DependencyProperty StartDateProperty = DependencyProperty.Register("StartDate", typeof(DateTime), typeof(StockChart),
+            new PropertyMetadata(DateTime.MinValue, new PropertyChangedCallback(Dates_Changed)));
+
         /// <summary>Last visible date of every chart.</summary>
+        [Category("Data")]
         public DateTime EndDate
         {
             get { return (DateTime)GetValue(EndDateProperty); }
             set { SetValue(EndDateProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="EndDate"/> dependency property.</summary>
+        public static readonly DependencyProperty EndDateProperty = DependencyProperty.Register("EndDate", typeof(DateTime), typeof(StockChart),
+            new PropertyMetadata(DateTime.MaxValue, new PropertyChangedCallback(Dates_Changed)));
+
         /// <summary>The data set graphs without their own data set show; by default the first one.</summary>
+        [Category("Data")]
         public DataSet MainDataSet
         {
             get { return (DataSet)GetValue(MainDataSetProperty); }
             set { SetValue(MainDataSetProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="MainDataSet"/> dependency property.</summary>
+        public static readonly DependencyProperty MainDataSetProperty = DependencyProperty.Register("MainDataSet", typeof(DataSet), typeof(StockChart),
+            new PropertyMetadata(null, new PropertyChangedCallback(MainDataSet_Changed)));
+
         /// <summary>Whether every item gets the same width on the date axis, gaps in time left out.</summary>
+        [Category("Behavior")]
         public bool IsEquallySpaced
         {
             get { return (bool)GetValue(IsEquallySpacedProperty); }
             set { SetValue(IsEquallySpacedProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="IsEquallySpaced"/> dependency property.</summary>
+        public static readonly DependencyProperty IsEquallySpacedProperty = DependencyProperty.Register("IsEquallySpaced", typeof(bool), typeof(StockChart),
+            new PropertyMetadata(true, new PropertyChangedCallback(IsEquallySpaced_Changed)));
+
+        /// <summary>
+        /// The <see cref="Primitives.PeriodSelector"/> that sets the dates of this stock chart.
+        /// </summary>
+        [Category("Behavior")]
         public PeriodSelector PeriodSelector
         {
             get { return (PeriodSelector)GetValue(PeriodSelectorProperty); }
             set { SetValue(PeriodSelectorProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="PeriodSelector"/> dependency property.</summary>
+        public static readonly DependencyProperty PeriodSelectorProperty = DependencyProperty.Register("PeriodSelector", typeof(PeriodSelector), typeof(StockChart),
+            new PropertyMetadata(null, new PropertyChangedCallback(PeriodSelector_Changed)));
+
+        /// <summary>
+        /// Gets or sets the brush that is used for drawing the background of the event balloons.
+        /// </summary>
+        [Category("Event bullets")]
         public Brush BalloonBackground
         {
             get { return (Brush)GetValue(BalloonBackgroundProperty); }
             set { SetValue(BalloonBackgroundProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="BalloonBackground"/> dependency property.</summary>
+        public static readonly DependencyProperty BalloonBackgroundProperty = DependencyProperty.Register("BalloonBackground", typeof(Brush), typeof(StockChart),
+            new PropertyMetadata(Brushes.LightYellow));
+
+        /// <summary>
+        /// Gets or sets the brush that is used for drawing the border of the event balloons.
+        /// </summary>
+        [Category("Event bullets")]
         public Brush BalloonBorderBrush
         {
             get { return (Brush)GetValue(BalloonBorderBrushProperty); }
             set { SetValue(BalloonBorderBrushProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="BalloonBorderBrush"/> dependency property.</summary>
+        public static readonly DependencyProperty BalloonBorderBrushProperty = DependencyProperty.Register("BalloonBorderBrush", typeof(Brush), typeof(StockChart),
+            new PropertyMetadata(Brushes.Gray));
+
+        /// <summary>
+        /// Gets or sets the thickness of the event balloon border.
+        /// </summary>
+        [Category("Event bullets")]
         public Thickness BalloonBorderThickness
         {
             get { return (Thickness)GetValue(BalloonBorderThicknessProperty); }
             set { SetValue(BalloonBorderThicknessProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="BalloonBorderThickness"/> dependency property.</summary>
+        public static readonly DependencyProperty BalloonBorderThicknessProperty = DependencyProperty.Register("BalloonBorderThickness", typeof(Thickness), typeof(StockChart),
+            new PropertyMetadata(new Thickness(1)));
+
+        /// <summary>
+        /// Gets or sets the corner radius of the event balloons.
+        /// </summary>
+        [Category("Event bullets")]
         public CornerRadius BalloonCornerRadius
         {
             get { return (CornerRadius)GetValue(BalloonCornerRadiusProperty); }
             set { SetValue(BalloonCornerRadiusProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="BalloonCornerRadius"/> dependency property.</summary>
+        public static readonly DependencyProperty BalloonCornerRadiusProperty = DependencyProperty.Register("BalloonCornerRadius", typeof(CornerRadius), typeof(StockChart),
+            new PropertyMetadata(new CornerRadius(4)));
+
+        /// <summary>
+        /// Gets or sets the brush that is used for the text of the event balloons.
+        /// </summary>
+        [Category("Event bullets")]
         public Brush BalloonForeground
         {
             get { return (Brush)GetValue(BalloonForegroundProperty); }
             set { SetValue(BalloonForegroundProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="BalloonForeground"/> dependency property.</summary>
+        public static readonly DependencyProperty BalloonForegroundProperty = DependencyProperty.Register("BalloonForeground", typeof(Brush), typeof(StockChart),
+            new PropertyMetadata(Brushes.Black));
+
         /// <summary>NaN keeps the balloon's own font size.</summary>
+        [Category("Event bullets")]
         public double BalloonFontSize
         {
             get { return (double)GetValue(BalloonFontSizeProperty); }
             set { SetValue(BalloonFontSizeProperty, value); }
         }
+
+        /// <summary>Identifies the <see cref="BalloonFontSize"/> dependency property.</summary>
+        public static readonly DependencyProperty BalloonFontSizeProperty = DependencyProperty.Register("BalloonFontSize", typeof(double), typeof(StockChart),
+            new PropertyMetadata(double.NaN));
 
         /// <summary>Data sets other than the main one that are selected for comparison.</summary>
         public IEnumerable<DataSet> ComparisonDataSets
@@ -209,6 +278,11 @@ namespace AlvaTro.Windows.Stock
                 InvalidateGroupingInterval();
                 Refresh();
             }
+        }
+
+        private static void IsEquallySpaced_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((StockChart)d).Refresh();
         }
 
         private static void MainDataSet_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -376,16 +450,24 @@ namespace AlvaTro.Windows.Stock
             DataGroupingInterval interval = CurrentGroupingInterval;
             List<AggregateDataItem> items = MainDataSet.AggregateData[interval].Items;
             DateTime start = StartDate.GetGroupingDateTime(interval);
-            int first = items.FindIndex(f => f.Date >= start), count = VisibleItemCount;
+            int first = items.FindIndex(f => f.Date >= start);
+            int count = VisibleItemCount;
             if (first < 0)
                 return;
-            int last = Math.Min(items.Count - 1, first + count - 1), step = Math.Max(1, count / 10);
+            int last = Math.Min(items.Count - 1, first + count - 1);
+            int step = Math.Max(1, count / 10);
             if (e.Delta > 0)
-                first = Math.Max(first, Math.Min(first + step, last - 1));
-            else if ((first -= step) < 0)
             {
-                last = Math.Min(items.Count - 1, last - first);
-                first = 0;
+                first = Math.Max(first, Math.Min(first + step, last - 1));
+            }
+            else
+            {
+                first -= step;
+                if (first < 0)
+                {
+                    last = Math.Min(items.Count - 1, last - first);
+                    first = 0;
+                }
             }
             IsDateChangeInProgress = true;
             StartDate = items[first].Date;

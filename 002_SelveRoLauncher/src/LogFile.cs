@@ -6,6 +6,9 @@ namespace SelveRo.Launcher
 {
     class LogFile
     {
-        public string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), BrandingController.BrandName, "SelveRo.Launcher.log");
+        public string FilePath
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), BrandingController.BrandName, "SelveRo.Launcher.log"); }
+        }
     }
 }

@@ -30,7 +30,10 @@ namespace TradeServer
             public BinaryExpirationInfo[] Expirations;
             public BinaryRangeExpirationInfo[] Ranges;
             public List<QuotationInfo> Bars = new List<QuotationInfo>();
-            public double Ask => Math.Round(Bid + Spread / Info.Multiply, Info.Precision);
+            public double Ask
+            {
+                get { return Math.Round(Bid + Spread / Info.Multiply, Info.Precision); }
+            }
         }
 
         class Owned<T>
@@ -214,7 +217,10 @@ namespace TradeServer
             }
         }
 
-        static long Points(Symbol s, double price) => (long)Math.Round(price * s.Info.Multiply);
+        static long Points(Symbol s, double price)
+        {
+            return (long)Math.Round(price * s.Info.Multiply);
+        }
 
         void Settle(Owned<BinaryPositionInfo> p, double profit)
         {
@@ -232,9 +238,15 @@ namespace TradeServer
             return new FaultException<ServiceFaultInfo>(new ServiceFaultInfo { Message = text }, text);
         }
 
-        ulong Current => _current ?? _firstLogin;
+        ulong Current
+        {
+            get { return _current ?? _firstLogin; }
+        }
 
-        DateTime Utc(DateTime serverTime) => DateTime.SpecifyKind(serverTime.AddHours(-_timeZone), DateTimeKind.Utc);
+        DateTime Utc(DateTime serverTime)
+        {
+            return DateTime.SpecifyKind(serverTime.AddHours(-_timeZone), DateTimeKind.Utc);
+        }
 
         Symbol Find(string symbol)
         {
@@ -290,7 +302,10 @@ namespace TradeServer
             return p;
         }
 
-        IEnumerable<T> Mine<T>(List<Owned<T>> list) => list.Where(x => x.Login == Current).Select(x => x.Item);
+        IEnumerable<T> Mine<T>(List<Owned<T>> list)
+        {
+            return list.Where(x => x.Login == Current).Select(x => x.Item);
+        }
 
         public void Login(ulong login)
         {
@@ -313,10 +328,15 @@ namespace TradeServer
             }
         }
 
-        public int GetApiVersion() => ApiVersion;
+        public int GetApiVersion()
+        {
+            return ApiVersion;
+        }
 
-        public ServerInfo GetServerInfo() =>
-            new ServerInfo { Time = DateTime.SpecifyKind(DateTime.UtcNow.AddHours(_timeZone), DateTimeKind.Unspecified), TimeZone = _timeZone };
+        public ServerInfo GetServerInfo()
+        {
+            return new ServerInfo { Time = DateTime.SpecifyKind(DateTime.UtcNow.AddHours(_timeZone), DateTimeKind.Unspecified), TimeZone = _timeZone };
+        }
 
         public SymbolInfo[] GetSymbols()
         {
@@ -581,7 +601,10 @@ namespace TradeServer
             }
         }
 
-        public string GetMatCurrentAllocation() => _allocation;
+        public string GetMatCurrentAllocation()
+        {
+            return _allocation;
+        }
 
         public MasterTransactionInfo[] GetMatOpenedPositions()
         {

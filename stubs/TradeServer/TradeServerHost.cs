@@ -94,7 +94,8 @@ namespace TradeServer
             lock (_clients)
             {
                 _disposed = true;
-                _timer?.Dispose();
+                if (_timer != null)
+                    _timer.Dispose();
                 foreach (var client in _clients)
                     client.Close();
                 _clients.Clear();

@@ -5,8 +5,10 @@ namespace AlvaTro.Windows.Stock.Data
     /// </summary>
     public class DateFormat
     {
+        /// <summary>The grouping interval the format is used for.</summary>
         public DataGroupingInterval GroupingInterval { get; set; }
 
+        /// <summary>The date format string, e.g. "d" or "MMM yyyy".</summary>
         public string Format { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using AlvaTro.Windows.Stock.Data;
@@ -14,20 +15,22 @@ namespace AlvaTro.Windows.Stock.Primitives
     /// </summary>
     public class DateTimeAxis : Axis
     {
-        public static readonly DependencyProperty StartDateProperty = DependencyProperty.Register("StartDate", typeof(DateTime), typeof(DateTimeAxis),
-            new PropertyMetadata(DateTime.MinValue, Dates_Changed));
-
-        public static readonly DependencyProperty EndDateProperty = DependencyProperty.Register("EndDate", typeof(DateTime), typeof(DateTimeAxis),
-            new PropertyMetadata(DateTime.MaxValue, Dates_Changed));
-
-        private bool _invalid = true, _equallySpaced;
+        private bool _invalid = true;
+        private bool _equallySpaced;
         private AggregateDataSet _set;
-        private DataGroupingInterval _interval, _labelInterval;
+        private DataGroupingInterval _interval;
+        private DataGroupingInterval _labelInterval;
         private DateTime _start;
         private int _first;
-        private double _steps, _spanTicks;
+        private double _steps;
+        private double _spanTicks;
         private readonly List<DateTime> _gridLinePlaces = new List<DateTime>();
+        private readonly DateFormatCollection _dateFormats = new DateFormatCollection();
 
+        /// <summary>
+        /// Creates a new instance of the <see cref="DateTimeAxis"/> with a default label format
+        /// for every grouping interval.
+        /// </summary>
         public DateTimeAxis()
         {
             foreach (DataGroupingInterval i in Enum.GetValues(typeof(DataGroupingInterval)))
@@ -45,31 +48,58 @@ namespace AlvaTro.Windows.Stock.Primitives
             ((DateTimeAxis)d).InvalidateEverything();
         }
 
+        /// <summary>
+        /// Starting/leftmost date of the axis.
+        /// </summary>
+        [Category("Data")]
         public DateTime StartDate
         {
             get { return (DateTime)GetValue(StartDateProperty); }
             set { SetValue(StartDateProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="StartDate"/> dependency property.</summary>
+        public static readonly DependencyProperty StartDateProperty = DependencyProperty.Register("StartDate", typeof(DateTime), typeof(DateTimeAxis),
+            new PropertyMetadata(DateTime.MinValue, new PropertyChangedCallback(Dates_Changed)));
+
+        /// <summary>
+        /// Ending/rightmost date of the axis.
+        /// </summary>
+        [Category("Data")]
         public DateTime EndDate
         {
             get { return (DateTime)GetValue(EndDateProperty); }
             set { SetValue(EndDateProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="EndDate"/> dependency property.</summary>
+        public static readonly DependencyProperty EndDateProperty = DependencyProperty.Register("EndDate", typeof(DateTime), typeof(DateTimeAxis),
+            new PropertyMetadata(DateTime.MaxValue, new PropertyChangedCallback(Dates_Changed)));
+
         /// <summary>Label formats, one per interval between labels.</summary>
-        public DateFormatCollection DateFormats { get; } = new DateFormatCollection();
+        public DateFormatCollection DateFormats
+        {
+            get { return _dateFormats; }
+        }
 
         /// <summary>Item dates where a new label interval begins; the first visible item is always one.</summary>
         public List<DateTime> GridLinePlaces
         {
-            get { Update(); return _gridLinePlaces; }
+            get
+            {
+                Update();
+                return _gridLinePlaces;
+            }
         }
 
         /// <summary>Width of one grouping period; the whole length when there is no data.</summary>
         public double StepWidth
         {
-            get { Update(); return _set == null ? Length : Length / _steps; }
+            get
+            {
+                Update();
+                return _set == null ? Length : Length / _steps;
+            }
         }
 
         /// <summary>Marks the mapping stale and redraws.</summary>
@@ -147,7 +177,8 @@ namespace AlvaTro.Windows.Stock.Primitives
             Update();
             if (_set == null || _set.Items.Count == 0)
                 return StartDate;
-            int steps = (int)(x / StepWidth), i;
+            int steps = (int)(x / StepWidth);
+            int i;
             if (_equallySpaced)
                 i = _first + steps;
             else

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -12,18 +13,9 @@ namespace AlvaTro.Windows.Stock.Primitives
     /// </summary>
     public class Legend : ItemsControl
     {
-        public static readonly DependencyProperty CurrentDateTimeProperty = DependencyProperty.Register("CurrentDateTime", typeof(DateTime?), typeof(Legend),
-            new PropertyMetadata(null));
-
-        public static readonly DependencyProperty ValueForegroundProperty = DependencyProperty.Register("ValueForeground", typeof(Brush), typeof(Legend),
-            new PropertyMetadata(null, Brushes_Changed));
-
-        public static readonly DependencyProperty PositiveValueForegroundProperty = DependencyProperty.Register("PositiveValueForeground", typeof(Brush), typeof(Legend),
-            new PropertyMetadata(Brushes.Green, Brushes_Changed));
-
-        public static readonly DependencyProperty NegativeValueForegroundProperty = DependencyProperty.Register("NegativeValueForeground", typeof(Brush), typeof(Legend),
-            new PropertyMetadata(Brushes.Red, Brushes_Changed));
-
+        /// <summary>
+        /// Creates a new instance of the <see cref="Legend"/>.
+        /// </summary>
         public Legend()
         {
             DefaultStyleKey = typeof(Legend);
@@ -34,32 +26,62 @@ namespace AlvaTro.Windows.Stock.Primitives
             ((Legend)d).UpdateStateIndicators();
         }
 
+        /// <summary>Gets the <see cref="Chart"/> whose graphs are shown.</summary>
         public Chart Chart { get; internal set; }
 
         /// <summary>The date under the mouse, shown by the template.</summary>
+        [Category("Data")]
         public DateTime? CurrentDateTime
         {
             get { return (DateTime?)GetValue(CurrentDateTimeProperty); }
             set { SetValue(CurrentDateTimeProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="CurrentDateTime"/> dependency property.</summary>
+        public static readonly DependencyProperty CurrentDateTimeProperty = DependencyProperty.Register("CurrentDateTime", typeof(DateTime?), typeof(Legend),
+            new PropertyMetadata(null));
+
+        /// <summary>
+        /// Gets or sets the brush that is used for the legend values.
+        /// </summary>
+        [Category("Appearance")]
         public Brush ValueForeground
         {
             get { return (Brush)GetValue(ValueForegroundProperty); }
             set { SetValue(ValueForegroundProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="ValueForeground"/> dependency property.</summary>
+        public static readonly DependencyProperty ValueForegroundProperty = DependencyProperty.Register("ValueForeground", typeof(Brush), typeof(Legend),
+            new PropertyMetadata(null, new PropertyChangedCallback(Brushes_Changed)));
+
+        /// <summary>
+        /// Gets or sets the brush that is used for positive legend values.
+        /// </summary>
+        [Category("Appearance")]
         public Brush PositiveValueForeground
         {
             get { return (Brush)GetValue(PositiveValueForegroundProperty); }
             set { SetValue(PositiveValueForegroundProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="PositiveValueForeground"/> dependency property.</summary>
+        public static readonly DependencyProperty PositiveValueForegroundProperty = DependencyProperty.Register("PositiveValueForeground", typeof(Brush), typeof(Legend),
+            new PropertyMetadata(Brushes.Green, new PropertyChangedCallback(Brushes_Changed)));
+
+        /// <summary>
+        /// Gets or sets the brush that is used for negative legend values.
+        /// </summary>
+        [Category("Appearance")]
         public Brush NegativeValueForeground
         {
             get { return (Brush)GetValue(NegativeValueForegroundProperty); }
             set { SetValue(NegativeValueForegroundProperty, value); }
         }
+
+        /// <summary>Identifies the <see cref="NegativeValueForeground"/> dependency property.</summary>
+        public static readonly DependencyProperty NegativeValueForegroundProperty = DependencyProperty.Register("NegativeValueForeground", typeof(Brush), typeof(Legend),
+            new PropertyMetadata(Brushes.Red, new PropertyChangedCallback(Brushes_Changed)));
 
         /// <summary>
         /// Rebuilds the items when the chart's graphs changed, then recomputes their values.

@@ -17,6 +17,9 @@ namespace AlvaTro.Windows.Stock.Primitives
         private StockChart _stockChart;
         private Thumb _thumb;
 
+        /// <summary>
+        /// Creates a new instance of the <see cref="Scroller"/>.
+        /// </summary>
         public Scroller()
         {
             DefaultStyleKey = typeof(Scroller);
@@ -25,6 +28,7 @@ namespace AlvaTro.Windows.Stock.Primitives
         /// <summary>The overview chart, which always spans the main data set.</summary>
         public Chart Chart { get; private set; }
 
+        /// <summary>Gets the <see cref="Stock.StockChart"/> whose dates the thumb marks.</summary>
         public StockChart StockChart
         {
             get { return _stockChart; }
@@ -60,11 +64,13 @@ namespace AlvaTro.Windows.Stock.Primitives
             Chart.LayoutUpdated += (s, e) => _thumb.ArrangeDates();
         }
 
+        /// <summary>Keeps the grouping as it is while the thumb is dragged.</summary>
         public void StartDragging()
         {
             StockChart.IsDraggingInProgress = true;
         }
 
+        /// <summary>Lets the grouping be worked out again once the drag ends.</summary>
         public void EndDragging()
         {
             StockChart.IsDraggingInProgress = false;

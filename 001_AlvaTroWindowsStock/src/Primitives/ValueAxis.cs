@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using AlvaTro.Windows.Stock.Util;
@@ -11,46 +12,66 @@ namespace AlvaTro.Windows.Stock.Primitives
     /// </summary>
     public class ValueAxis : Axis
     {
-        public static readonly DependencyProperty AxisTypeProperty = DependencyProperty.Register("AxisType", typeof(ValueAxisType), typeof(ValueAxis),
-            new PropertyMetadata(ValueAxisType.Normal, ElementInvalidator.PropertyChanged_InvalidateMeasureArrangeVisualParentMeasureArrange));
+        private List<Graph> _graphs = new List<Graph>();
 
-        public static readonly DependencyProperty IsLogarithmicProperty = DependencyProperty.Register("IsLogarithmic", typeof(bool), typeof(ValueAxis),
-            new PropertyMetadata(false, ElementInvalidator.PropertyChanged_InvalidateMeasureArrangeVisualParentMeasureArrange));
-
-        public static readonly DependencyProperty IsReverseProperty = DependencyProperty.Register("IsReverse", typeof(bool), typeof(ValueAxis),
-            new PropertyMetadata(false, ElementInvalidator.PropertyChanged_InvalidateMeasureArrangeVisualParentMeasureArrange));
-
-        public static readonly DependencyProperty ValuesFormatStringProperty = DependencyProperty.Register("ValuesFormatString", typeof(string), typeof(ValueAxis),
-            new PropertyMetadata(null, ElementInvalidator.PropertyChanged_InvalidateMeasure));
-
+        /// <summary>
+        /// Gets or sets how the values of the graphs on this axis are combined.
+        /// </summary>
+        [Category("Behavior")]
         public ValueAxisType AxisType
         {
             get { return (ValueAxisType)GetValue(AxisTypeProperty); }
             set { SetValue(AxisTypeProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="AxisType"/> dependency property.</summary>
+        public static readonly DependencyProperty AxisTypeProperty = DependencyProperty.Register("AxisType", typeof(ValueAxisType), typeof(ValueAxis),
+            new PropertyMetadata(ValueAxisType.Normal, new PropertyChangedCallback(ElementInvalidator.PropertyChanged_InvalidateMeasureArrangeVisualParentMeasureArrange)));
+
+        /// <summary>
+        /// Gets or sets a value indicating whether the axis is logarithmic.
+        /// </summary>
+        [Category("Behavior")]
         public bool IsLogarithmic
         {
             get { return (bool)GetValue(IsLogarithmicProperty); }
             set { SetValue(IsLogarithmicProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="IsLogarithmic"/> dependency property.</summary>
+        public static readonly DependencyProperty IsLogarithmicProperty = DependencyProperty.Register("IsLogarithmic", typeof(bool), typeof(ValueAxis),
+            new PropertyMetadata(false, new PropertyChangedCallback(ElementInvalidator.PropertyChanged_InvalidateMeasureArrangeVisualParentMeasureArrange)));
+
         /// <summary>Puts the minimum at the top.</summary>
+        [Category("Behavior")]
         public bool IsReverse
         {
             get { return (bool)GetValue(IsReverseProperty); }
             set { SetValue(IsReverseProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="IsReverse"/> dependency property.</summary>
+        public static readonly DependencyProperty IsReverseProperty = DependencyProperty.Register("IsReverse", typeof(bool), typeof(ValueAxis),
+            new PropertyMetadata(false, new PropertyChangedCallback(ElementInvalidator.PropertyChanged_InvalidateMeasureArrangeVisualParentMeasureArrange)));
+
         /// <summary>Format of the axis values, e.g. "F5"; null gives the general format.</summary>
+        [Category("Values")]
         public string ValuesFormatString
         {
             get { return (string)GetValue(ValuesFormatStringProperty); }
             set { SetValue(ValuesFormatStringProperty, value); }
         }
 
+        /// <summary>Identifies the <see cref="ValuesFormatString"/> dependency property.</summary>
+        public static readonly DependencyProperty ValuesFormatStringProperty = DependencyProperty.Register("ValuesFormatString", typeof(string), typeof(ValueAxis),
+            new PropertyMetadata(null, new PropertyChangedCallback(ElementInvalidator.PropertyChanged_InvalidateMeasure)));
+
         /// <summary>The graphs drawn on this axis, bottom of the stack first.</summary>
-        public List<Graph> Graphs { get; set; } = new List<Graph>();
+        public List<Graph> Graphs
+        {
+            get { return _graphs; }
+            set { _graphs = value; }
+        }
 
         public double CalculatedMinimum { get; private set; }
 
@@ -82,14 +103,17 @@ namespace AlvaTro.Windows.Stock.Primitives
             else
                 values = graphs.SelectMany(g => new[] { g.GetMinimumValue(startDate, endDate), g.GetMaximumValue(startDate, endDate) });
             List<double> list = values.Where(v => !double.IsNaN(v) && !double.IsInfinity(v)).ToList();
-            double min = list.Count > 0 ? list.Min() : 0, max = list.Count > 0 ? list.Max() : 1;
+            double min = list.Count > 0 ? list.Min() : 0;
+            double max = list.Count > 0 ? list.Max() : 1;
             if (max <= min)
             {
                 double d = min == 0 ? 1 : Math.Abs(min) / 100;
                 min -= d;
                 max += d;
             }
-            double rough = (max - min) / Math.Max(1, countHint), magnitude = Math.Pow(10, Math.Floor(Math.Log10(rough))), n = rough / magnitude;
+            double rough = (max - min) / Math.Max(1, countHint);
+            double magnitude = Math.Pow(10, Math.Floor(Math.Log10(rough)));
+            double n = rough / magnitude;
             Step = (n <= 1 ? 1 : n <= 2 ? 2 : n <= 5 ? 5 : 10) * magnitude;
             CalculatedMinimum = Math.Floor(min / Step) * Step;
             CalculatedMaximum = Math.Ceiling(max / Step) * Step;

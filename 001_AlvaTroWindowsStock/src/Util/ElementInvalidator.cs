@@ -50,7 +50,15 @@ namespace AlvaTro.Windows.Stock.Util
                 element.InvalidateArrange();
             if ((type & InvalidationType.Visual) != 0)
                 element.InvalidateVisual();
-            UIElement parent = (element as Graph)?.Chart ?? (element as Axis)?.Chart ?? VisualTreeHelper.GetParent(element) as UIElement;
+            UIElement parent = null;
+            Graph graph = element as Graph;
+            if (graph != null)
+                parent = graph.Chart;
+            Axis axis = element as Axis;
+            if (parent == null && axis != null)
+                parent = axis.Chart;
+            if (parent == null)
+                parent = VisualTreeHelper.GetParent(element) as UIElement;
             if (parent == null)
                 return;
             if ((type & InvalidationType.ParentMeasure) != 0)

@@ -28,19 +28,23 @@ namespace SelveRo.Launcher.Controllers
     /// </summary>
     public partial class ApplicationController
     {
-        public static ApplicationController Instance { get; } = new ApplicationController();
+        static readonly ApplicationController _instance = new ApplicationController();
+
+        public static ApplicationController Instance { get { return _instance; } }
 
         readonly TicksFeederClient _feeder = new TicksFeederClient();
         readonly Dictionary<string, SymbolInfo> _symbols = new Dictionary<string, SymbolInfo>();
         readonly Dictionary<string, BOLastParams> _boLastParams = new Dictionary<string, BOLastParams>();
+        readonly TicksCache _ticksCache = new TicksCache();
+        readonly ProfitCalculator _profitCalculator = new ProfitCalculator();
         SynchronizationContext _uiContext;
         ITradePlatformService _service;
 
-        internal TicksCache TicksCache { get; } = new TicksCache();
-        internal ProfitCalculator ProfitCalculator { get; } = new ProfitCalculator();
+        internal TicksCache TicksCache { get { return _ticksCache; } }
+        internal ProfitCalculator ProfitCalculator { get { return _profitCalculator; } }
         public ServerConnectionStatus ConnectionStatus { get; private set; }
         public int ApiVersion { get; private set; }
-        public bool IsIndependentMode => Environment.GetCommandLineArgs().Contains("-independent");
+        public bool IsIndependentMode { get { return Environment.GetCommandLineArgs().Contains("-independent"); } }
         public bool IsShutdown { get; private set; }
         public ulong LoggedAccount { get; private set; }
 
@@ -81,35 +85,65 @@ namespace SelveRo.Launcher.Controllers
             IsShutdown = true;
             _feeder.Stop();
             TicksCache.Stop();
-            ((IClientChannel)_service)?.Abort();
+            if (_service != null)
+                ((IClientChannel)_service).Abort();
             ConnectionStatus = ServerConnectionStatus.Disconnected;
         }
 
         /// <summary>
         /// A tick from the terminal; the feed's ticks take the same way.
         /// </summary>
-        public void OnTick(string symbol, double bid, double ask, DateTime time) => OnTick(new TickEventArgs(symbol, bid, ask, time));
+        public void OnTick(string symbol, double bid, double ask, DateTime time)
+        {
+            OnTick(new TickEventArgs(symbol, bid, ask, time));
+        }
 
         void OnTick(TickEventArgs e)
         {
             ProfitCalculator.Tick(e.Symbol, e.Bid, e.Ask, e.Time);
             if (_uiContext != null)
-                _uiContext.Post(_ => TickReceived?.Invoke(this, e), null);
+                _uiContext.Post(_ => RaiseTickReceived(e), null);
             else
-                TickReceived?.Invoke(this, e);
+                RaiseTickReceived(e);
         }
 
-        public SymbolInfo GetSymbolInfo(string symbol) => _symbols.TryGetValue(symbol, out var info) ? info : null;
+        /// <summary>
+        /// Reads the handlers once, so a handler removed on another thread between the check and
+        /// the call does not leave a null to invoke.
+        /// </summary>
+        void RaiseTickReceived(TickEventArgs e)
+        {
+            EventHandler<TickEventArgs> tickReceived = TickReceived;
+            if (tickReceived != null)
+                tickReceived(this, e);
+        }
 
-        internal BOLastParams GetBoLastParams(string symbol) => _boLastParams.TryGetValue(symbol, out var p) ? p : null;
+        public SymbolInfo GetSymbolInfo(string symbol)
+        {
+            SymbolInfo info;
+            return _symbols.TryGetValue(symbol, out info) ? info : null;
+        }
 
-        public void SetBoLastParams(string symbol, BinaryGameType gameType, double investment, int period) =>
+        internal BOLastParams GetBoLastParams(string symbol)
+        {
+            BOLastParams p;
+            return _boLastParams.TryGetValue(symbol, out p) ? p : null;
+        }
+
+        public void SetBoLastParams(string symbol, BinaryGameType gameType, double investment, int period)
+        {
             _boLastParams[symbol] = new BOLastParams { Symbol = symbol, GameType = gameType, Investment = investment, Period = period };
+        }
 
-        public string GetLocalizedMessage(string key) => Strings.ResourceManager.GetString(key, Strings.Culture) ?? key;
+        public string GetLocalizedMessage(string key)
+        {
+            return Strings.ResourceManager.GetString(key, Strings.Culture) ?? key;
+        }
 
-        public ExpirationData[] GetExpirations(string symbol) =>
-            _service.GetBinaryExpirations(symbol).Select(e => new ExpirationData { Period = e.PeriodSeconds, Profit = e.Profit, Loss = e.Loss }).ToArray();
+        public ExpirationData[] GetExpirations(string symbol)
+        {
+            return _service.GetBinaryExpirations(symbol).Select(e => new ExpirationData { Period = e.PeriodSeconds, Profit = e.Profit, Loss = e.Loss }).ToArray();
+        }
 
         public BinaryPositionData OpenBinaryPosition(string symbol, double investment, int periodSeconds, BinaryPositionType positionType)
         {
@@ -129,31 +163,119 @@ namespace SelveRo.Launcher.Controllers
             LoggedAccount = 0;
         }
 
-        public ServerInfo GetServerInfo() => _service.GetServerInfo();
-        public SymbolInfo[] GetBinarySymbols() => _service.GetBinarySymbols();
-        public BinaryExpirationInfo[] GetBinaryExpirations(string symbol) => _service.GetBinaryExpirations(symbol);
-        public BinaryRangeExpirationInfo[] GetBinaryRangeExpirations(string symbol) => _service.GetBinaryRangeExpirations(symbol);
-        public BinaryExpirationInfo[] GetAllBinaryOptionsExpirations() => _service.GetAllBinaryOptionsExpirations();
-        public BinaryPositionType[] GetBinaryPositionTypes(string symbol) => _service.GetBinaryPositionTypes(symbol);
-        public BinaryPositionInfo OpenBinaryRangePosition(string symbol, double investment, int periodSeconds, double priceMin, double priceMax) =>
-            _service.OpenBinaryRangePosition(symbol, investment, periodSeconds, priceMin, priceMax);
-        public BinaryPendingOrderInfo CreateBinaryPendingOrder(string symbol, double investment, double price, int periodSeconds, BinaryPositionType positionType) =>
-            _service.CreateBinaryPendingOrder(symbol, investment, price, periodSeconds, positionType);
-        public void DeleteBinaryPendingOrder(ulong mtOrderId) => _service.DeleteBinaryPendingOrder(mtOrderId);
-        public BinaryPositionInfo GetBinaryPosition(ulong mtPositionId) => _service.GetBinaryPosition(mtPositionId);
-        public BinaryPositionInfo CloseBinaryPosition(ulong mtPositionId) => _service.CloseBinaryPosition(mtPositionId);
-        public BinaryPositionInfo[] GetBinaryOpenedPositions() => _service.GetBinaryOpenedPositions();
-        public BinaryPendingOrderInfo[] GetBinaryOpenedPendingOrders() => _service.GetBinaryOpenedPendingOrders();
-        public BinaryPositionInfo[] GetBinaryClosedPositions(DateTime from, DateTime to) => _service.GetBinaryClosedPositions(from, to);
-        public QuotationInfo[] GetQuotationHistory(string symbol, QuotationPeriod period, int count) => _service.GetQuotationHistory(symbol, period, count);
-        public AutochartistAnalyticsInfo[] GetAllAutochartistAnalytics() => _service.GetAllAutochartistAnalytics();
-        public BinaryPortfolioTradingInfo AddBinaryPortfolioTrading(string name, int periodSeconds, BinaryPortfolioTradingItem[] items) =>
-            _service.AddBinaryPortfolioTrading(name, periodSeconds, items);
-        public void UpdateBinaryPortfolioTrading(BinaryPortfolioTradingInfo portfolioTrading) => _service.UpdateBinaryPortfolioTrading(portfolioTrading);
-        public string GetMatCurrentAllocation() => _service.GetMatCurrentAllocation();
-        public MasterTransactionInfo[] GetMatOpenedPositions() => _service.GetMatOpenedPositions();
-        public LogItemInfo[] GetMatActivityLog(DateTime from, DateTime to) => _service.GetMatActivityLog(from, to);
-        public PositionInfo ClosePosition(ulong orderId, double volume) => _service.ClosePosition(orderId, volume);
-        public PositionInfo CloseMatSubPosition(ulong login, ulong orderId, double volume) => _service.CloseMatSubPosition(login, orderId, volume);
+        public ServerInfo GetServerInfo()
+        {
+            return _service.GetServerInfo();
+        }
+
+        public SymbolInfo[] GetBinarySymbols()
+        {
+            return _service.GetBinarySymbols();
+        }
+
+        public BinaryExpirationInfo[] GetBinaryExpirations(string symbol)
+        {
+            return _service.GetBinaryExpirations(symbol);
+        }
+
+        public BinaryRangeExpirationInfo[] GetBinaryRangeExpirations(string symbol)
+        {
+            return _service.GetBinaryRangeExpirations(symbol);
+        }
+
+        public BinaryExpirationInfo[] GetAllBinaryOptionsExpirations()
+        {
+            return _service.GetAllBinaryOptionsExpirations();
+        }
+
+        public BinaryPositionType[] GetBinaryPositionTypes(string symbol)
+        {
+            return _service.GetBinaryPositionTypes(symbol);
+        }
+
+        public BinaryPositionInfo OpenBinaryRangePosition(string symbol, double investment, int periodSeconds, double priceMin, double priceMax)
+        {
+            return _service.OpenBinaryRangePosition(symbol, investment, periodSeconds, priceMin, priceMax);
+        }
+
+        public BinaryPendingOrderInfo CreateBinaryPendingOrder(string symbol, double investment, double price, int periodSeconds, BinaryPositionType positionType)
+        {
+            return _service.CreateBinaryPendingOrder(symbol, investment, price, periodSeconds, positionType);
+        }
+
+        public void DeleteBinaryPendingOrder(ulong mtOrderId)
+        {
+            _service.DeleteBinaryPendingOrder(mtOrderId);
+        }
+
+        public BinaryPositionInfo GetBinaryPosition(ulong mtPositionId)
+        {
+            return _service.GetBinaryPosition(mtPositionId);
+        }
+
+        public BinaryPositionInfo CloseBinaryPosition(ulong mtPositionId)
+        {
+            return _service.CloseBinaryPosition(mtPositionId);
+        }
+
+        public BinaryPositionInfo[] GetBinaryOpenedPositions()
+        {
+            return _service.GetBinaryOpenedPositions();
+        }
+
+        public BinaryPendingOrderInfo[] GetBinaryOpenedPendingOrders()
+        {
+            return _service.GetBinaryOpenedPendingOrders();
+        }
+
+        public BinaryPositionInfo[] GetBinaryClosedPositions(DateTime from, DateTime to)
+        {
+            return _service.GetBinaryClosedPositions(from, to);
+        }
+
+        public QuotationInfo[] GetQuotationHistory(string symbol, QuotationPeriod period, int count)
+        {
+            return _service.GetQuotationHistory(symbol, period, count);
+        }
+
+        public AutochartistAnalyticsInfo[] GetAllAutochartistAnalytics()
+        {
+            return _service.GetAllAutochartistAnalytics();
+        }
+
+        public BinaryPortfolioTradingInfo AddBinaryPortfolioTrading(string name, int periodSeconds, BinaryPortfolioTradingItem[] items)
+        {
+            return _service.AddBinaryPortfolioTrading(name, periodSeconds, items);
+        }
+
+        public void UpdateBinaryPortfolioTrading(BinaryPortfolioTradingInfo portfolioTrading)
+        {
+            _service.UpdateBinaryPortfolioTrading(portfolioTrading);
+        }
+
+        public string GetMatCurrentAllocation()
+        {
+            return _service.GetMatCurrentAllocation();
+        }
+
+        public MasterTransactionInfo[] GetMatOpenedPositions()
+        {
+            return _service.GetMatOpenedPositions();
+        }
+
+        public LogItemInfo[] GetMatActivityLog(DateTime from, DateTime to)
+        {
+            return _service.GetMatActivityLog(from, to);
+        }
+
+        public PositionInfo ClosePosition(ulong orderId, double volume)
+        {
+            return _service.ClosePosition(orderId, volume);
+        }
+
+        public PositionInfo CloseMatSubPosition(ulong login, ulong orderId, double volume)
+        {
+            return _service.CloseMatSubPosition(login, orderId, volume);
+        }
     }
 }

@@ -9,14 +9,25 @@ namespace SelveRo.Launcher.Controllers
     /// </summary>
     static class BrandingController
     {
-        public static string BrandName => Settings.Default.BrandName;
+        public static string BrandName
+        {
+            get { return Settings.Default.BrandName; }
+        }
 
-        public static string BrandNameWithCulture => BrandName + "_" + CultureInfo.CurrentUICulture.Name;
+        public static string BrandNameWithCulture
+        {
+            get { return BrandName + "_" + CultureInfo.CurrentUICulture.Name; }
+        }
 
         /// <summary>
         /// The investments offered in the trade windows, from a space-separated setting.
         /// </summary>
-        public static double[] PredefinedInvestments =>
-            Settings.Default.PredefinedInvestments.Split(' ').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+        public static double[] PredefinedInvestments
+        {
+            get
+            {
+                return Settings.Default.PredefinedInvestments.Split(' ').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            }
+        }
     }
 }

@@ -8,7 +8,9 @@ namespace SelveRo.Launcher.Controllers
     /// </summary>
     class ConfigurationController
     {
-        public static ConfigurationController Instance { get; } = new ConfigurationController();
+        static readonly ConfigurationController _instance = new ConfigurationController();
+
+        public static ConfigurationController Instance { get { return _instance; } }
 
         public string TerminalFilePath
         {

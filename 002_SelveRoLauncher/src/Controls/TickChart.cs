@@ -25,7 +25,13 @@ namespace FxLite.Terminal.Controls
             string _header;
 
             internal event EventHandler Changed;
-            void Set<T>(ref T field, T value) { field = value; Changed?.Invoke(this, EventArgs.Empty); }
+            void Set<T>(ref T field, T value)
+            {
+                field = value;
+                EventHandler changed = Changed;
+                if (changed != null)
+                    changed(this, EventArgs.Empty);
+            }
 
             // A line shown always widens the axis to its value; any other line shows only inside the axis.
             public bool ShowAlways { get { return _showAlways; } set { Set(ref _showAlways, value); } }
@@ -41,6 +47,7 @@ namespace FxLite.Terminal.Controls
 
         readonly List<double> _bids = new List<double>(), _asks = new List<double>();
         double _axisMin = double.MaxValue, _axisMax = double.MinValue;
+        int _maxValuesCount = 100, _valuesPrecision = 5;
 
         public TickChart()
         {
@@ -55,8 +62,8 @@ namespace FxLite.Terminal.Controls
         }
 
         public ObservableCollection<HorizontalLine> HorizontalLines { get; private set; }
-        public int MaxValuesCount { get; set; } = 100;
-        public int ValuesPrecision { get; set; } = 5;
+        public int MaxValuesCount { get { return _maxValuesCount; } set { _maxValuesCount = value; } }
+        public int ValuesPrecision { get { return _valuesPrecision; } set { _valuesPrecision = value; } }
 
         // Highest value kept (0 while empty).
         public double MaxValue { get { return _bids.Concat(_asks).DefaultIfEmpty().Max(); } }

@@ -4,11 +4,13 @@ namespace SelveRo.Launcher.Model
 {
     class AutochartistAnalyticsModel
     {
+        string _symbol;
+
         public AutochartistAnalyticsModel(AutochartistAnalyticsInfo info)
         {
-            Symbol = info.Symbol;
+            _symbol = info.Symbol;
         }
 
-        public string Symbol { get; }
+        public string Symbol { get { return _symbol; } }
     }
 }

@@ -42,22 +42,27 @@ namespace SelveRo.Launcher.Model
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public ulong TradeId => IsPending ? _pendingOrder.MTOrderId : _positionInfo.MTPositionId;
-        public bool IsPending => _pendingOrder != null;
-        public BinaryPositionInfo PositionInfo => _positionInfo;
-        public int SecondsToLive => _secondsToLive;
-        public virtual SymbolInfo SymbolInfo => _symbolInfo;
-        public virtual string Symbol => IsPending ? _pendingOrder.Symbol : _positionInfo.Symbol;
-        public virtual BinaryPositionType PositionType => IsPending ? _pendingOrder.PositionType : _positionInfo.PositionType;
-        public virtual string TypeText => PositionType.ToString();
-        public virtual double Volume => IsPending ? _pendingOrder.Volume : _positionInfo.Volume;
-        public virtual int PeriodSeconds => IsPending ? _pendingOrder.PeriodSeconds : (int)(_positionInfo.ExpireTime - _positionInfo.OpenTime).TotalSeconds;
+        public ulong TradeId { get { return IsPending ? _pendingOrder.MTOrderId : _positionInfo.MTPositionId; } }
+        public bool IsPending { get { return _pendingOrder != null; } }
+        public BinaryPositionInfo PositionInfo { get { return _positionInfo; } }
+        public int SecondsToLive { get { return _secondsToLive; } }
+        public virtual SymbolInfo SymbolInfo { get { return _symbolInfo; } }
+        public virtual string Symbol { get { return IsPending ? _pendingOrder.Symbol : _positionInfo.Symbol; } }
+        public virtual BinaryPositionType PositionType { get { return IsPending ? _pendingOrder.PositionType : _positionInfo.PositionType; } }
+        public virtual string TypeText { get { return PositionType.ToString(); } }
+        public virtual double Volume { get { return IsPending ? _pendingOrder.Volume : _positionInfo.Volume; } }
+
+        public virtual int PeriodSeconds
+        {
+            get { return IsPending ? _pendingOrder.PeriodSeconds : (int)(_positionInfo.ExpireTime - _positionInfo.OpenTime).TotalSeconds; }
+        }
+
         /// <summary>
         /// Null for a pending order; the server's figure until a price arrives.
         /// </summary>
-        public virtual double? Profit => _profit;
+        public virtual double? Profit { get { return _profit; } }
 
-        bool IsClosed => _positionInfo.CloseTime != DateTime.MinValue;
+        bool IsClosed { get { return _positionInfo.CloseTime != DateTime.MinValue; } }
 
         /// <summary>
         /// Whether the position wins at the last price: null for a draw (Up/Down at the open
@@ -115,7 +120,9 @@ namespace SelveRo.Launcher.Model
 
         protected void OnPropertyChanged(string propertyName)
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            PropertyChangedEventHandler propertyChanged = PropertyChanged;
+            if (propertyChanged != null)
+                propertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }

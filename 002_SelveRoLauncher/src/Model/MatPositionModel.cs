@@ -9,6 +9,9 @@ namespace SelveRo.Launcher.Model
     /// </summary>
     class MatPositionModel
     {
+        TransactionInfoEx _transaction;
+        bool _isBinaryPosition;
+
         public MatPositionModel(MasterTransactionInfo master, bool isBinaryPosition)
             : this(master, master, isBinaryPosition)
         {
@@ -16,21 +19,21 @@ namespace SelveRo.Launcher.Model
 
         public MatPositionModel(TransactionInfoEx transaction, MasterTransactionInfo master, bool isBinaryPosition)
         {
-            Transaction = transaction;
-            IsBinaryPosition = isBinaryPosition;
+            _transaction = transaction;
+            _isBinaryPosition = isBinaryPosition;
             CurrentPrice = transaction.ClosePrice;
             Profit = transaction.Profit;
         }
 
-        public TransactionInfoEx Transaction { get; }
-        public bool IsBinaryPosition { get; }
-        public ulong OrderId => Transaction.OrderId;
-        public ulong MTLogin => Transaction.MTLogin;
-        public string Symbol => Transaction.Symbol;
-        public TradeCommand Command => Transaction.Command;
-        public PositionType PositionType => Transaction.PositionType;
-        public double Volume => Transaction.Volume;
-        public double OpenPrice => Transaction.OpenPrice;
+        public TransactionInfoEx Transaction { get { return _transaction; } }
+        public bool IsBinaryPosition { get { return _isBinaryPosition; } }
+        public ulong OrderId { get { return Transaction.OrderId; } }
+        public ulong MTLogin { get { return Transaction.MTLogin; } }
+        public string Symbol { get { return Transaction.Symbol; } }
+        public TradeCommand Command { get { return Transaction.Command; } }
+        public PositionType PositionType { get { return Transaction.PositionType; } }
+        public double Volume { get { return Transaction.Volume; } }
+        public double OpenPrice { get { return Transaction.OpenPrice; } }
         public double CurrentPrice { get; private set; }
         public double Profit { get; private set; }
 

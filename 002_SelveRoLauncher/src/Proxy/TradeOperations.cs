@@ -18,12 +18,19 @@ namespace SelveRo.Launcher.Proxy
     {
         readonly SynchronizationContext _uiContext = SynchronizationContext.Current;
 
-        ApplicationController Controller => ApplicationController.Instance;
+        ApplicationController Controller
+        {
+            get { return ApplicationController.Instance; }
+        }
 
         /// <summary>
         /// Without a UI thread (the terminal stand-in under Mono) no window can be shown.
         /// </summary>
-        void OnUiThread(Action action) => _uiContext?.Post(_ => action(), null);
+        void OnUiThread(Action action)
+        {
+            if (_uiContext != null)
+                _uiContext.Post(_ => action(), null);
+        }
 
         public void ProcessTicks(TickInfo[] ticks)
         {
@@ -31,45 +38,74 @@ namespace SelveRo.Launcher.Proxy
                 Controller.OnTick(tick.Symbol, tick.Bid, tick.Ask, tick.Time);
         }
 
-        public ExpirationData[] GetExpirations(string symbol) => Controller.GetExpirations(symbol);
-
-        public BinaryPositionData OpenBinaryPosition(string symbol, double investment, int period, bool up) =>
-            Controller.OpenBinaryPosition(symbol, investment, period, up ? BinaryPositionType.Up : BinaryPositionType.Down);
-
-        public bool IsExpertStarted() => Controller.ConnectionStatus == ServerConnectionStatus.Connected;
-
-        public void OpenHelpWindow() => OnUiThread(() =>
+        public ExpirationData[] GetExpirations(string symbol)
         {
-            var window = Application.Current.MainWindow;
-            window.ShowInTaskbar = true;
-            window.Show();
-            // On the first request Loaded comes after Show and minimizes the window; this handler runs after that one.
-            if (window.IsLoaded)
-                window.WindowState = WindowState.Normal;
-            else
-                window.Loaded += delegate { window.WindowState = WindowState.Normal; };
-            window.Activate();
-        });
+            return Controller.GetExpirations(symbol);
+        }
 
-        public void ShowOpenBinaryPositionWindow(string symbol) =>
+        public BinaryPositionData OpenBinaryPosition(string symbol, double investment, int period, bool up)
+        {
+            return Controller.OpenBinaryPosition(symbol, investment, period, up ? BinaryPositionType.Up : BinaryPositionType.Down);
+        }
+
+        public bool IsExpertStarted()
+        {
+            return Controller.ConnectionStatus == ServerConnectionStatus.Connected;
+        }
+
+        public void OpenHelpWindow()
+        {
+            OnUiThread(() =>
+            {
+                var window = Application.Current.MainWindow;
+                window.ShowInTaskbar = true;
+                window.Show();
+                // On the first request Loaded comes after Show and minimizes the window; this handler runs after that one.
+                if (window.IsLoaded)
+                    window.WindowState = WindowState.Normal;
+                else
+                    window.Loaded += delegate { window.WindowState = WindowState.Normal; };
+                window.Activate();
+            });
+        }
+
+        public void ShowOpenBinaryPositionWindow(string symbol)
+        {
             OnUiThread(() => new OpenBinaryPositionWindow().Show((int)Controller.LoggedAccount, symbol));
+        }
 
-        public void ShowViewBinaryPositionWindow(string symbol, ulong positionId) =>
+        public void ShowViewBinaryPositionWindow(string symbol, ulong positionId)
+        {
             OnUiThread(() => new ViewBinaryPositionWindow().Show(Controller.LoggedAccount, symbol, positionId));
+        }
 
-        public void ShowMatMasterTransactionWindow(ulong positionId) => OnUiThread(() => new MatMasterPositionWindow().Show(positionId));
+        public void ShowMatMasterTransactionWindow(ulong positionId)
+        {
+            OnUiThread(() => new MatMasterPositionWindow().Show(positionId));
+        }
 
-        public void ShowMatAccountManagementWindow() => OnUiThread(() => new MatAccountManagementWindow().Show());
+        public void ShowMatAccountManagementWindow()
+        {
+            OnUiThread(() => new MatAccountManagementWindow().Show());
+        }
 
-        public void ShowMatLogWindow() => OnUiThread(() => new MatActivityLogWindow().Show());
+        public void ShowMatLogWindow()
+        {
+            OnUiThread(() => new MatActivityLogWindow().Show());
+        }
 
-        public string GetMatCurrentAllocation() => Controller.GetMatCurrentAllocation();
+        public string GetMatCurrentAllocation()
+        {
+            return Controller.GetMatCurrentAllocation();
+        }
 
-        public PositionData[] GetMatOpenedPositionsData() =>
-            Controller.GetMatOpenedPositions()
+        public PositionData[] GetMatOpenedPositionsData()
+        {
+            return Controller.GetMatOpenedPositions()
                 .SelectMany(master => new[] { master }.Concat(master.SubTransactions))
                 .Select(t => new PositionData { Login = t.MTLogin, OrderId = t.OrderId, Symbol = t.Symbol, Command = t.Command, Volume = t.Volume, OpenPrice = t.OpenPrice, CurrentPrice = t.ClosePrice, Profit = t.Profit })
                 .ToArray();
+        }
 
         /// <summary>
         /// Logs the terminal's account in when none is; another account is announced and takes
@@ -87,7 +123,10 @@ namespace SelveRo.Launcher.Proxy
             Controller.Login(login);
         }
 
-        public void Logout() => Controller.Logout();
+        public void Logout()
+        {
+            Controller.Logout();
+        }
 
         public void Shutdown()
         {

@@ -9,7 +9,9 @@ using TradePlatformAdapter.Objects;
 using SelveRo.Launcher.Controllers;
 using SelveRo.Launcher.Localization;
 using SelveRo.Launcher.Model;
-using static FxLite.Terminal.Controls.TickChart;
+using HorizontalLine = FxLite.Terminal.Controls.TickChart.HorizontalLine;
+using HorizontalLineValueDrawStyle = FxLite.Terminal.Controls.TickChart.HorizontalLineValueDrawStyle;
+using HorizontalLineHeaderDrawStyle = FxLite.Terminal.Controls.TickChart.HorizontalLineHeaderDrawStyle;
 using System.Windows.Media;
 
 namespace SelveRo.Launcher.Windows
