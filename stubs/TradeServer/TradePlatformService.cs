@@ -620,7 +620,7 @@ namespace TradeServer
                 // The master account's open binary positions stand among its MAT positions.
                 if (Current == _firstLogin)
                 {
-                    result = result.Concat(Opened(Mine(_positions).Where(p => p.CloseTime == DateTime.MinValue)).Select(p => new MasterTransactionInfo
+                    result = result.Concat(GetBinaryOpenedPositions().Select(p => new MasterTransactionInfo
                     {
                         OrderId = p.MTPositionId, MTLogin = _firstLogin, Symbol = p.Symbol, Command = p.PositionType == BinaryPositionType.Down ? TradeCommand.Sell : TradeCommand.Buy,
                         Volume = p.Volume, OpenPrice = p.OpenPrice, ClosePrice = p.ClosePrice, Profit = p.Profit, SubTransactions = new TransactionInfoEx[0]
