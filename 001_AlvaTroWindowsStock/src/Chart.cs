@@ -134,10 +134,15 @@ namespace AlvaTro.Windows.Stock
 
         /// <summary>
         /// Only removed bullets are handled here. Added bullets appear on the next measure, through
-        /// AddChartEventBullets.
+        /// AddChartEventBullets. A Reset carries no OldItems, so the chart-level bullets (those
+        /// without a Graph) are then found on the canvas.
         /// </summary>
         void _eventBullets_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
+            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset && ChartCanvas != null)
+            {
+                RemoveEventBulletsFromCanvas(ChartCanvas.Children.OfType<EventBullet>().Where(f => f.Graph == null).ToList());
+            }
             RemoveEventBulletsFromCanvas(e.OldItems);
         }
 
@@ -507,8 +512,8 @@ namespace AlvaTro.Windows.Stock
 
         private void _chartCanvas_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            // A drag is not started when the main data set has no items.
-            if (StockChart.MainDataSet.ItemsSource == null)
+            // A drag is not started when there is no main data set or it has no items.
+            if (StockChart.MainDataSet == null || StockChart.MainDataSet.ItemsSource == null)
             {
                 return;
             }
@@ -845,7 +850,7 @@ namespace AlvaTro.Windows.Stock
                 }
                 else if (bullet.Graph != null)
                 {
-                    valueYCoordinate = bullet.Graph.GetValueAtDate(dateTime);
+                    valueYCoordinate = bullet.Graph.AdjustValue(bullet.Graph.GetValueAtDate(dateTime));
                 }
 
                 if (!double.IsNaN(valueYCoordinate) || bullet.CalculatedOnAxis)
@@ -853,7 +858,7 @@ namespace AlvaTro.Windows.Stock
                     Graph graph = bullet.Graph != null ? bullet.Graph : Graphs.Count > 0 ? Graphs[0] : null;
                     if (graph != null)
                     {
-                        Point p = GetValueCoordinates(graph, dateTime, graph.AdjustValue(valueYCoordinate));
+                        Point p = GetValueCoordinates(graph, dateTime, valueYCoordinate);
                         double minValue;
                         double maxValue;
                         if (graph.ValueAxis == GraphValueAxis.Left)
@@ -1183,9 +1188,14 @@ namespace AlvaTro.Windows.Stock
             RemoveEventsFromCanvas();
             AddChartEventBullets();
             // Graph bullets are placed after the chart-level bullets, once per graph.
+            // Disabled graphs and graphs with ShowDataSetEvents off get no bullets, as in
+            // AddGraphToCanvas.
             for (int i = Graphs.Count- 1; i >= 0; i--)
             {
-                AddGraphEventBullets(Graphs[i]);
+                if (Graphs[i].IsEnabled && Graphs[i].ShowDataSetEvents)
+                {
+                    AddGraphEventBullets(Graphs[i]);
+                }
             }
 
 
@@ -1961,7 +1971,8 @@ namespace AlvaTro.Windows.Stock
             binding.Path = new PropertyPath("CurrentDateTime");
             Legend.SetBinding(AlvaTro.Windows.Stock.Primitives.Legend.CurrentDateTimeProperty, binding);
             // The legend canvas and the size handlers are attached only once, even when AddLegend
-            // runs again on a template reapply or a new Legend value.
+            // runs again on a template reapply. RemoveLegend detaches them, so a new Legend value
+            // is attached afresh.
             if (_mainPanel != null && !_mainPanel.Children.Contains(_legendCanvas))
             {
                 _legendCanvas.Children.Add(Legend);
@@ -2011,9 +2022,12 @@ namespace AlvaTro.Windows.Stock
 
         private void RemoveLegend(Legend legend)
         {
-            if (_mainPanel != null && Legend != null && _mainPanel.Children.Contains(Legend))
+            if (_mainPanel != null && legend != null && _legendCanvas.Children.Contains(legend))
             {
-                _mainPanel.Children.Remove(legend);
+                _legendCanvas.Children.Remove(legend);
+                legend.SizeChanged -= new SizeChangedEventHandler(Legend_SizeChanged);
+                _mainPanel.SizeChanged -= new SizeChangedEventHandler(_mainPanel_SizeChanged);
+                _mainPanel.Children.Remove(_legendCanvas);
             }
         }
 
@@ -2146,8 +2160,9 @@ namespace AlvaTro.Windows.Stock
 
         internal void RemoveEventBulletsFromCanvas(IList bullets)
         {
-            // OldItems is null for Add notifications, and then nothing is removed.
-            if (bullets != null)
+            // OldItems is null for Add notifications, and then nothing is removed; so is the
+            // canvas before the template is applied, when no bullet can be on it yet.
+            if (bullets != null && ChartCanvas != null)
             {
                 foreach (EventBullet bullet in bullets)
                 {

@@ -219,9 +219,14 @@ namespace AlvaTro.Windows.Stock
         private void _eventBullets_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             // Only OldItems goes to the chart; it is null for additions and is passed on as is.
-            // Nothing happens while the graph has no chart.
+            // A Reset carries no OldItems, so this graph's own bullets are then found on the
+            // canvas. Nothing happens while the graph has no chart.
             if (this.Chart != null)
             {
+                if (e.Action == NotifyCollectionChangedAction.Reset && this.Chart.ChartCanvas != null)
+                {
+                    this.Chart.RemoveEventBulletsFromCanvas(this.Chart.ChartCanvas.Children.OfType<EventBullet>().Where(f => f.Graph == this && !_dataSetEventBullets.Contains(f)).ToList());
+                }
                 this.Chart.RemoveEventBulletsFromCanvas(e.OldItems);
             }
         }
@@ -474,7 +479,14 @@ namespace AlvaTro.Windows.Stock
                 graphElement.SetCalculatedBrush();
             }
             // This also runs for a null new value, so removing the data set still marks the
-            // visible items stale and redraws.
+            // visible items stale and redraws. The old set's event bullets are dropped, and the
+            // new set's are built on the next read of DataSetEventBullets.
+            if (graphElement.Chart != null && graphElement.Chart.ChartCanvas != null)
+            {
+                graphElement.Chart.RemoveEventBulletsFromCanvas(graphElement._dataSetEventBullets);
+            }
+            graphElement._dataSetEventBullets.Clear();
+            graphElement._dataSetEventBulletsInvalid = true;
             graphElement.InvalidateEverything();
         }
 
@@ -688,7 +700,7 @@ namespace AlvaTro.Windows.Stock
 	        {
 		        // RecalculateFromStart takes the first item of the whole active data set, not of
 		        // the visible range.
-		        baseValueDataItem = this.ActiveDataSet.Items[0];
+		        baseValueDataItem = this.ActiveDataSet.Items.FirstOrDefault();
 	        }
 	        else if (this.Chart.RecalculateFromDateTime.HasValue)
 	        {
@@ -1810,7 +1822,7 @@ namespace AlvaTro.Windows.Stock
                 for (int i = 0; i < VisibleDataItems.Count; i++)
                 {
                     AggregateDataItem item = VisibleDataItems[i];
-                    double value = item.GetValue(this.DataField, PeriodValue);
+                    double value = AdjustValue(item.GetValue(this.DataField, PeriodValue));
                     Point coordinate = this.Chart.GetValueCoordinates(this, item.Date,
                         this.DataSet == this.Chart.StockChart.MainDataSet ? (i + firstIndex) : (int?)null, value);
                     // The sign of the value picks the brush, with zero counting as positive. The
@@ -2075,10 +2087,10 @@ namespace AlvaTro.Windows.Stock
             Graph graph = (Graph)d;
             DateTime? newDate = (DateTime?)e.NewValue;
             // Only dates from the grouped start date through EndDate select an item; any other
-            // date, or null, clears CurrentDataItem. The date is passed through
-            // GetGroupingDateTime for the current interval and must then equal an item's date
-            // exactly.
-            if (newDate.HasValue && newDate >= (graph.Chart.StartDate.GetGroupingDateTime(graph.Chart.GroupingInterval)) &&
+            // date, or null, or a graph without an active data set, clears CurrentDataItem. The
+            // date is passed through GetGroupingDateTime for the current interval and must then
+            // equal an item's date exactly.
+            if (newDate.HasValue && graph.ActiveDataSet != null && newDate >= (graph.Chart.StartDate.GetGroupingDateTime(graph.Chart.GroupingInterval)) &&
                 newDate <= graph.Chart.EndDate)
             {
                 graph.CurrentDataItem = graph.ActiveDataSet.Items.FirstOrDefault(f => f.Date == newDate.Value.GetGroupingDateTime(graph.Chart.GroupingInterval));

@@ -610,9 +610,11 @@ namespace AlvaTro.Windows.Stock.Data {
 			StartDate = _aggregateData[DataGroupingInterval.Raw].StartDate;
 			EndDate = _aggregateData[DataGroupingInterval.Raw].EndDate;
 
-			// Requires StockChart to be assigned before this runs.
-			StockChart.InvalidateGroupingInterval();
-			StockChart.Refresh();
+			// Without a StockChart there is no chart to tell yet.
+			if (StockChart != null) {
+				StockChart.InvalidateGroupingInterval();
+				StockChart.Refresh();
+			}
 		}
 
 		#endregion

@@ -969,6 +969,7 @@ namespace AlvaTro.Windows.Stock.Primitives {
                     Height = Math.Abs(BandWidth),
                     Width = Chart.PlotAreaInnerSize.Width
                 };
+                band.SetValue(Canvas.LeftProperty, (double)valueX1);
                 band.SetValue(Canvas.TopProperty, (double)valueY1);
 
                 ContentCanvas.Children.Add(band);
@@ -1048,6 +1049,7 @@ namespace AlvaTro.Windows.Stock.Primitives {
                     Width = Math.Abs(BandWidth),
                     Height = Chart.PlotAreaInnerSize.Height,
                 };
+                band.SetValue(Canvas.LeftProperty, (double)valueX1);
                 band.SetValue(Canvas.TopProperty, (double)valueY1);
 
                 ContentCanvas.Children.Add(band);
@@ -1097,9 +1099,9 @@ namespace AlvaTro.Windows.Stock.Primitives {
                     ContentCanvas.Children.Add(new Line {
                         Stroke = new SolidColorBrush(Colors.Transparent),
                         StrokeThickness = 5,
-                        X1 = valueX2 - valueX1 / 2,
+                        X1 = (valueX1 + valueX2) / 2,
                         Y1 = valueY1,
-                        X2 = valueX2 - valueX1 / 2,
+                        X2 = (valueX1 + valueX2) / 2,
                         Y2 = valueY2,
                     });
                 }

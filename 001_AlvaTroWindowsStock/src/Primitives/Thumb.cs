@@ -191,6 +191,10 @@ namespace AlvaTro.Windows.Stock.Primitives
                             newStartDate = ag.Items[index].Date;
                         }
 
+                        // A start past the old end would be clamped back onto it, so in that case
+                        // the end moves first.
+                        if (newStartDate > SelectedEndDate)
+                            SelectedEndDate = ag.Items[index + visibleCount - 1].Date;
                         SelectedStartDate = newStartDate;
                         SelectedEndDate = ag.Items[index + visibleCount - 1].Date;
                     

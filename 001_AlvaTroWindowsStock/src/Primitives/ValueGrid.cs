@@ -120,14 +120,14 @@ namespace AlvaTro.Windows.Stock.Primitives
                     // 1 and max 1000 give 3.
                     double logExt = Math.Log(max)  * Math.Log10(Math.E)  - Math.Log(min)  * Math.Log10(Math.E);
 
-                    // Beyond two decades, lines switch to one per power of ten. With min 1 and max
-                    // 1000, beginLocation is 0 and gridCount is 3, giving lines at 1, 10, 100 and
-                    // 1000.
+                    // Beyond two decades, lines switch to one per power of ten inside the range.
+                    // With min 1 and max 1000, beginLocation is 0 and gridCount is 3, giving lines
+                    // at 1, 10, 100 and 1000; with min 10 and max 10000 they are 1 and 4.
                     if (logExt > 2)
                     {
                         onGround = true;
-                        gridCount = (int)logExt;
-                        beginLocation = (int)( Math.Log(min) * Math.Log10(Math.E));
+                        gridCount = (int)Math.Floor(Math.Log10(max));
+                        beginLocation = (int)Math.Ceiling(Math.Log10(min));
                     }
                 }
                 // Lines are rebuilt on every measure pass.
