@@ -38,6 +38,7 @@ namespace SelveRo.Launcher
 		{
             RegistryKey oRegistryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
             string regvalueNames = oRegistryKey.GetValue("ProfilesDirectory") as string;
+            oRegistryKey.Close();
             string[] profileLst = Directory.GetDirectories(regvalueNames);
             string profPath;
 			foreach (string p in profileLst) 

@@ -6,7 +6,7 @@ using SelveRo.Launcher.Controllers;
 namespace SelveRo.Launcher
 {
     /// <summary>
-    /// Keeps up to MaxCount recent ticks per symbol, skipping ticks that repeat the last bid or
+    /// Keeps up to MaxCount recent ticks per symbol, skipping ticks that repeat the last bid and
     /// ask.
     /// </summary>
     class TicksCache
@@ -97,9 +97,8 @@ namespace SelveRo.Launcher
             var lastTick = list.LastOrDefault();
             if (lastTick != null)
             {
-                // A tick is skipped if either the bid or the ask equals the previous tick's. Both
-                // do not have to match.
-                if (lastTick.Bid == e.Bid ||
+                // A tick is skipped only if both the bid and the ask equal the previous tick's.
+                if (lastTick.Bid == e.Bid &&
                     lastTick.Ask == e.Ask)
                 {
                     return;

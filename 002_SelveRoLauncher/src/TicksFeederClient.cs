@@ -65,7 +65,7 @@ namespace SelveRo.Launcher
             try
             {
                 _tcpClient = new TcpClient();
-                _tcpClient.BeginConnect(_server, _port, ConnectCallback, null);
+                _tcpClient.BeginConnect(_server, _port, ConnectCallback, _tcpClient);
             }
             catch (Exception)
             {
@@ -78,23 +78,25 @@ namespace SelveRo.Launcher
         }
 
         /// <summary>
-        /// Only closes when a stream exists; a client that is still connecting has no stream and is
-        /// left open here.
+        /// Also closes a client that is still connecting and so has no stream yet.
         /// </summary>
         void Disconnect()
         {
             if (_netStream != null)
-            {
                 _netStream.Close();
+            if (_tcpClient != null)
                 _tcpClient.Close();
 
-                _netStream = null;
-                _tcpClient = null;
-            }
+            _netStream = null;
+            _tcpClient = null;
         }
 
         void ConnectCallback(IAsyncResult res)
         {
+            // A client that Stop or a new Start has closed since is no longer the current one.
+            if (res.AsyncState != _tcpClient)
+                return;
+
             try
             {
                 _tcpClient.EndConnect(res);

@@ -51,6 +51,68 @@ namespace SelveRo.Tests
             Assert.Equal(1.4, ticks[1].Ask);
         }
 
+        [Fact]
+        public void FeedStoppedWhileConnectingRaisesNoTicks()
+        {
+            // With its accept queue full, the listener leaves further connection attempts pending.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start(1);
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var clients = new List<TcpClient>();
+            for (int i = 0; i < 3; i++)
+            {
+                clients.Add(new TcpClient());
+                clients[i].BeginConnect("127.0.0.1", port, null, null);
+            }
+            Thread.Sleep(200);
+            var feeder = new TicksFeederClient();
+            int ticks = 0;
+            feeder.Tick += (s, e) => Interlocked.Increment(ref ticks);
+            feeder.Start("127.0.0.1", port);
+            Thread.Sleep(200);
+            feeder.Stop();
+            try
+            {
+                var deadline = DateTime.Now.AddSeconds(5);
+                while (DateTime.Now < deadline)
+                {
+                    if (listener.Pending())
+                        clients.Add(listener.AcceptTcpClient());
+                    foreach (var client in clients.FindAll(c => c.Connected))
+                        client.GetStream().Write(Encoding.ASCII.GetBytes("EURUSD 1.1 1.2\n"), 0, 15);
+                    Thread.Sleep(100);
+                }
+            }
+            finally
+            {
+                clients.ForEach(c => c.Close());
+                listener.Stop();
+            }
+            Assert.Equal(0, ticks);
+        }
+
+        [Fact]
+        public void CacheKeepsTicksWhereOnlyOneSideMoved()
+        {
+            var cache = new TicksCache();
+            cache.Start();
+            try
+            {
+                var controller = ApplicationController.Instance;
+                controller.OnTick("CACHE", 1.0, 1.1, DateTime.Now);
+                controller.OnTick("CACHE", 1.1, 1.2, DateTime.Now);
+                controller.OnTick("CACHE", 1.2, 1.3, DateTime.Now);
+                controller.OnTick("CACHE", 1.2, 1.4, DateTime.Now);
+                controller.OnTick("CACHE", 1.3, 1.4, DateTime.Now);
+                controller.OnTick("CACHE", 1.3, 1.4, DateTime.Now);
+            }
+            finally
+            {
+                cache.Stop();
+            }
+            Assert.Equal(new[] { 1.3, 1.4, 1.4 }, cache.GetTicks("CACHE").ConvertAll(t => t.Ask));
+        }
+
         [Theory]
         [InlineData("EURGBP", 0.85, 0.851, "GBPUSD", 1.25, 125)]
         [InlineData("EURJPY", 160.0, 160.5, "USDJPY", 125.0, 400)]

@@ -88,8 +88,8 @@ namespace SelveRo.Launcher.Windows
             textblockAnalyticsWait.Text = Localization.Strings.MSG_LoadingData;
             textblockAnalyticsWait.Visibility = Visibility.Visible;
 
-            // The fetch runs on a pool thread so the UI stays responsive; any failure is swallowed
-            // and the wait text stays as it is.
+            // The fetch runs on a pool thread so the UI stays responsive; a failure replaces the
+            // wait text with its message.
             ThreadPool.QueueUserWorkItem((object wi) => 
                 { 
                     try 
@@ -121,8 +121,12 @@ namespace SelveRo.Launcher.Windows
                             _analyticsView.Refresh();
                         });
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     { 
+                        this.Dispatcher.BeginInvoke((Action)delegate()
+                        {
+                            textblockAnalyticsWait.Text = ex.Message;
+                        });
                     }
                 });
         }

@@ -26,7 +26,7 @@ namespace SelveRo.Launcher.Windows
             sliderWinPayout.Value = winPayout;
 
             textblockWinPayoutValue.Text = winPayout.ToString();
-            textblockLossPayoutValue.Text = (winPayoutMax - winPayout).ToString();
+            textblockLossPayoutValue.Text = LossPayout.ToString();
 
             return ShowDialog();
         }

@@ -92,6 +92,11 @@ namespace SelveRo.Launcher.Windows
 
         private void buttonOk_Click(object sender, RoutedEventArgs e)
         {
+            // An emptied investment field has no value to read.
+            if (this.updownInvestment.Value == null)
+            {
+                return;
+            }
             this.DialogResult = true;
         }
 

@@ -98,9 +98,13 @@ namespace SelveRo.Launcher.Windows
                     throw new Exception(Localization.Strings.MSG_InvalidPortfolioPositions);
                 }
                 var name = this.textboxName.Text;
-                // The period is read when OK is clicked, so positions added earlier under another
-                // period keep their symbols.
+                // The period is read when OK is clicked; positions added earlier under another
+                // period must have symbols that this one offers too.
                 var periodSeconds = (int)this.comboboxExpiration.SelectedItem;
+                if (_portfolioTradingItems.Any(item => !_allExpirations.Any(exp => exp.PeriodSeconds == periodSeconds && exp.Symbol == item.Symbol)))
+                {
+                    throw new Exception(Localization.Strings.MSG_InvalidPortfolioPositions);
+                }
                 if (_portfolioTrading == null)
                 {
                     ApplicationController.Instance.AddBinaryPortfolioTrading(name, periodSeconds, _portfolioTradingItems.ToArray());

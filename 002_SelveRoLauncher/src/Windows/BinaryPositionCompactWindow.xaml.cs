@@ -542,7 +542,7 @@ namespace SelveRo.Launcher.Windows
         {
             // Ticks are taken only while the open form is visible and only for the current symbol.
             // The bid is used as the reference price.
-            if (gridOpenPositionParams.Visibility == Visibility.Visible && _symbolInfo.Symbol == e.Symbol)
+            if (gridOpenPositionParams.Visibility == Visibility.Visible && _symbolInfo != null && _symbolInfo.Symbol == e.Symbol)
             {
                 _currentPrice = e.Bid;
             }
@@ -1106,7 +1106,9 @@ namespace SelveRo.Launcher.Windows
 
         private void comboboxAsset_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            _symbolInfo = ApplicationController.Instance.GetSymbolInfo((string)comboboxAsset.SelectedItem);
+            // The fallback entry of InitializeBinarySymbols has no local info; its defaults from Show
+            // are kept.
+            _symbolInfo = ApplicationController.Instance.GetSymbolInfo((string)comboboxAsset.SelectedItem) ?? _symbolInfo;
             _priceFormat = "F" + _symbolInfo.Precision;
             updownExecutionPrice.FormatString = _priceFormat;
             updownExecutionPrice.Increment = _symbolInfo.PointSize;

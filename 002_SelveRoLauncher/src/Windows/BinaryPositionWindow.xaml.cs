@@ -1343,7 +1343,8 @@ namespace SelveRo.Launcher.Windows
                     // Only the first successful reply is applied. Once _positionInfo is set, later
                     // periodic or repeated requests return here without touching the UI, so expiry
                     // and early close must clear _positionInfo first to get the final state shown.
-                    if (_positionInfo != null)
+                    // A null reply is not applied, so the two-second retry goes on.
+                    if (_positionInfo != null || positionInfo == null)
                     {
                         return;
                     }

@@ -58,7 +58,7 @@ namespace SelveRo.Launcher.Windows
                 }
 
                 // Assumes the fetch returned a non-null array; a null result throws here and is
-                // swallowed by the catch, leaving the combobox empty.
+                // reported by the catch, leaving the combobox empty.
                 _rangeExpirations = new ObservableCollection<BinaryExpirationModel>(expirations
                     .Select<BinaryRangeExpirationInfo, BinaryExpirationModel>(exp => new BinaryExpirationModel(exp)));
 
@@ -80,7 +80,11 @@ namespace SelveRo.Launcher.Windows
                     comboboxExpiration.SelectedItem = prevExpiration;
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                if (IsLoaded)
+                    MessageBox.Show(this, ex.Message, Strings.GEN_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async void UpdateAccountInfo()

@@ -60,7 +60,7 @@ namespace SelveRo.Launcher.Windows
 
                 try
                 {
-                    await Task.Run(() => ApplicationController.Instance.CancelBinaryPendingOrder(_tradeModel.TradeId));
+                    await Task.Run(() => ApplicationController.Instance.CloseBinaryPosition(_tradeModel.TradeId));
 
                     // The window may have been closed while the request ran, so UI updates and
                     // message boxes are skipped once it is no longer loaded.

@@ -18,7 +18,7 @@ namespace SelveRo.Launcher.Windows
     private async void ClosePosition(BinaryTradeModel tradeModel)
     {
       // Cleared before the await, so the window stops treating this trade as open while the close
-      // request is still running.
+      // request is still running; put back if the close fails.
       _tradeModel = null;
       try
       {
@@ -77,6 +77,7 @@ namespace SelveRo.Launcher.Windows
       }
       catch (Exception ex)
       {
+        _tradeModel = tradeModel;
         // Errors are shown only while the window is open; otherwise they are dropped.
         if (IsLoaded)
         {

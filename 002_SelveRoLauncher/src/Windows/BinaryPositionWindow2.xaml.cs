@@ -497,10 +497,10 @@ namespace SelveRo.Launcher.Windows
             }
 
             // выбран диапазон, найдено минимальное и макс. значение цены открытия внутри диапазона
-            OHLCRangeValue rng = _rangeValues.RangeMax < _rangeValues.RangeMin ? _rangeValues : tickChart2.GetPriceRangeByTimeInterval(_currentTimeincrement - 60);
+            OHLCRangeValue rng = _rangeValues.RangeMax > _rangeValues.RangeMin ? _rangeValues : tickChart2.GetPriceRangeByTimeInterval(_currentTimeincrement - 60);
             // The band must overlap the recent prices; a band that only touches them at an edge is
             // refused too.
-            if (rng.RangeMin >= rangeMax || rng.RangeMax <= rangeMin)
+            if (rng.RangeMin >= updownPriceMax.Value.Value || rng.RangeMax <= updownPriceMin.Value.Value)
             {
                 MessageBox.Show(Strings.MSG_BadRange2, Strings.MSG_RangeRates, MessageBoxButton.OK);
                 return;

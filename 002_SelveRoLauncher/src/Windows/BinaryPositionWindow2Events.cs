@@ -6,6 +6,7 @@ using SelveRo.Launcher.Model;
 using SelveRo.Launcher.Bindings;
 using TradePlatformAdapter.Objects;
 using SelveRo.Launcher.Controllers;
+using SelveRo.Launcher.Localization;
 
 namespace SelveRo.Launcher.Windows
 {
@@ -102,8 +103,10 @@ namespace SelveRo.Launcher.Windows
                     if (boExp != null) comboboxExpiration.SelectedItem = boExp;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                if (IsLoaded)
+                    MessageBox.Show(this, ex.Message, Strings.GEN_Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

@@ -198,8 +198,8 @@ namespace SelveRo.Launcher.Windows
             if (hasSymbol)
             {
                 // Pending orders are left out of the profit total. Profit is nullable, and a null
-                // value is cast to double here.
-                this.textblockTotalOpenProfit.Text = _openedPositions.Where(p => !p.IsPending).Sum(p => (double)p.Profit).ToString("F2");
+                // value counts as zero.
+                this.textblockTotalOpenProfit.Text = _openedPositions.Where(p => !p.IsPending).Sum(p => p.Profit.GetValueOrDefault()).ToString("F2");
             }
         }
 

@@ -421,14 +421,21 @@ namespace SelveRo.Launcher.Windows
         {
             ThreadPool.QueueUserWorkItem((wi) =>
             {
-                // Loads the last 30 one-minute bars for the chart.
-                var quotations = ApplicationController.Instance.GetQuotationHistory(_symbolInfo.Symbol, QuotationPeriod._1M, 30);
-                if (quotations != null)
+                // Loads the last 30 one-minute bars for the chart; a failed request leaves the
+                // chart empty.
+                try
                 {
-                    this.Dispatcher.BeginInvoke(new Action(() =>
+                    var quotations = ApplicationController.Instance.GetQuotationHistory(_symbolInfo.Symbol, QuotationPeriod._1M, 30);
+                    if (quotations != null)
                     {
-                        chartDataSet.ItemsSource = quotations;
-                    }));
+                        this.Dispatcher.BeginInvoke(new Action(() =>
+                        {
+                            chartDataSet.ItemsSource = quotations;
+                        }));
+                    }
+                }
+                catch (Exception)
+                {
                 }
             });
         }

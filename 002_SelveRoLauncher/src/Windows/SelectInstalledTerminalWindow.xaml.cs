@@ -96,7 +96,17 @@ namespace SelveRo.Launcher.Windows
                     string mt5TerminalFilePath = null;
                     // Only the chosen folder itself is searched, and the first version-5 match
                     // wins.
-                    var files = System.IO.Directory.GetFiles(folderDialog.SelectedPath, "terminal*.exe");
+                    string[] files;
+                    try
+                    {
+                        files = System.IO.Directory.GetFiles(folderDialog.SelectedPath, "terminal*.exe");
+                    }
+                    catch (Exception ex)
+                    {
+                        // A folder that cannot be read is reported, as in the automatic scan.
+                        MessageBox.Show(this, ex.Message, Strings.GEN_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
                     foreach (var file in files)
                     {
                         var versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(file);
