@@ -297,8 +297,13 @@ namespace SelveRo.Launcher.Windows
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (IsLoaded)
+                {
+                    var message = ApplicationController.Instance.GetLocalizedMessage(ex.Message);
+                    MessageBox.Show(message, Strings.GEN_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
@@ -470,15 +475,15 @@ namespace SelveRo.Launcher.Windows
                     var serverInfo = ApplicationController.Instance.GetServerInfo();
                     var t2 = DateTime.UtcNow;
 
-                    // time sent from server already was passed to this PC, so we need to exclude this time
+                    // the server clock went on for this time while its reply passed to this PC
                     var t = (t2 - t1).Ticks / 2;
                     var latency = TimeSpan.FromTicks(t);
 
                     // Server local time minus its TimeZone hours gives server UTC, which is then
-                    // compared with local UTC and reduced by the one-way latency. Example: a 400
+                    // compared with local UTC and advanced by the one-way latency. Example: a 400
                     // ms round trip gives 200 ms latency; server UTC 12:00:10 against local
-                    // 12:00:05 gives 5 - 0.2 = 4.8, which rounds to a 5 s offset.
-                    _serverTimeDiff = (int)Math.Round((serverInfo.Time.AddHours(-serverInfo.TimeZone) - t2).TotalSeconds - latency.TotalSeconds);
+                    // 12:00:05 gives 5 + 0.2 = 5.2, which rounds to a 5 s offset.
+                    _serverTimeDiff = (int)Math.Round((serverInfo.Time.AddHours(-serverInfo.TimeZone) - t2).TotalSeconds + latency.TotalSeconds);
                 }
                 catch (Exception)
                 {
@@ -747,7 +752,8 @@ namespace SelveRo.Launcher.Windows
 
                     await Task.Run(f);
 
-                    if (!IsLoaded)
+                    // The timer may have finalised the position while the request ran.
+                    if (!IsLoaded || _tradeModel == null)
                         return;
 
                     InitializeClosedPosition(_tradeModel);

@@ -334,6 +334,11 @@ namespace SelveRo.Launcher.Windows
                 }
                 catch (Exception e)
                 {
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (IsLoaded)
+                            System.Windows.MessageBox.Show(this, e.Message, Strings.GEN_Error, System.Windows.MessageBoxButton.OK, MessageBoxImage.Error);
+                    }));
                 }
             });
         }
@@ -379,6 +384,11 @@ namespace SelveRo.Launcher.Windows
                 }
                 catch (Exception e)
                 {
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (IsLoaded)
+                            System.Windows.MessageBox.Show(this, e.Message, Strings.GEN_Error, System.Windows.MessageBoxButton.OK, MessageBoxImage.Error);
+                    }));
                 }
             });
         }
@@ -526,9 +536,10 @@ namespace SelveRo.Launcher.Windows
 
                         TimeSpan quotesDelay = TimeSpan.FromTicks((utcAfterReq - utcBeforeReq).Ticks / 2);
                         // The server offset in seconds equals server UTC minus local UTC after the
-                        // reply, minus half the round trip. For example, a server 3 s ahead with a
-                        // 0.4 s round trip gives 3 − 0.2, which rounds to 3.
-                        _serverTimeDiff = (int)Math.Round((serverInfo.Time.AddHours(-serverInfo.TimeZone) - utcAfterReq).TotalSeconds - quotesDelay.TotalSeconds);
+                        // reply, plus half the round trip, by which the server clock has moved on
+                        // since it was read. For example, a server time 3 s ahead with a 0.4 s
+                        // round trip gives 3 + 0.2, which rounds to 3.
+                        _serverTimeDiff = (int)Math.Round((serverInfo.Time.AddHours(-serverInfo.TimeZone) - utcAfterReq).TotalSeconds + quotesDelay.TotalSeconds);
                     }
                 }
                 catch (Exception e)
@@ -1349,7 +1360,6 @@ namespace SelveRo.Launcher.Windows
                         return;
                     }
 
-                    _positionInfo = positionInfo;
                     // MaxValue makes the two-second auto-refresh in RefreshUI_Tick never fire
                     // again; before this point the tick handler retries the request every two
                     // seconds until a position arrives.
@@ -1367,6 +1377,8 @@ namespace SelveRo.Launcher.Windows
                     {
                         _positionExpireTime = positionInfo.ExpireTime;
                     }
+                    // Set after the expiry, which the UI timer reads as soon as it sees a position.
+                    _positionInfo = positionInfo;
 
                     Dispatcher.Invoke(new Action(() =>
                     {

@@ -106,11 +106,11 @@ namespace SelveRo.Launcher.Windows
             // zero until a later switch.
             if (lastPrice > 0)
             {
-                // Both defaults are set above the last price, max 15 points and min 5 points
-                // above, giving a 10-point band. Max is set first, so the min handler clamps
-                // against the new max.
-                updownPriceMax.Value = lastPrice + _symbolInfo.PointSize * 15;
-                updownPriceMin.Value = lastPrice + _symbolInfo.PointSize * 5;
+                // The defaults sit around the last price, max 5 points above and min 5 points
+                // below, giving a 10-point band that overlaps the recent prices. Max is set first,
+                // so the min handler clamps against the new max.
+                updownPriceMax.Value = lastPrice + _symbolInfo.PointSize * 5;
+                updownPriceMin.Value = lastPrice - _symbolInfo.PointSize * 5;
             }
         }
 

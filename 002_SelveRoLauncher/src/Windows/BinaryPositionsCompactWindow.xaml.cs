@@ -161,8 +161,8 @@ namespace SelveRo.Launcher.Windows
                     var clientTime2 = DateTime.UtcNow;
 
                     // Half the round-trip time of the GetServerInfo call is taken as the one-way
-                    // delay. For example, a 400 ms round trip gives 200 ms, which is subtracted
-                    // from the offset below.
+                    // delay. For example, a 400 ms round trip gives 200 ms, which is added to the
+                    // offset below, since the server clock moved on while the reply travelled.
                     var mean = TimeSpan.FromTicks((clientTime2 - clientTime1).Ticks / 2);
                     // The server clock is brought to UTC by subtracting its TimeZone hours and
                     // then compared with the client's UTC time after the reply. For example, a
@@ -173,7 +173,7 @@ namespace SelveRo.Launcher.Windows
                     // This is stored as whole seconds, rounded. It is written from a pool thread,
                     // and if GetServerInfo throws, the exception is swallowed and the previous
                     // value (0 on first use) is kept.
-                    _serverTimeDiff = (int)Math.Round((shift.TotalSeconds - mean.TotalSeconds));
+                    _serverTimeDiff = (int)Math.Round((shift.TotalSeconds + mean.TotalSeconds));
                     _serverTimeDiff += 1;   // Adds 1 seconds to be safer
                 }
                 catch (Exception) { }

@@ -239,8 +239,8 @@ namespace SelveRo.Launcher.Windows
                                     }
                                     comboboxExpiration.SelectedIndex = 0;
                                     comboboxInvestment.IsEnabled = true;
-                                    EnableTradeButton(buttonCall, true);
-                                    EnableTradeButton(buttonPut, true);
+                                    // The trade buttons follow the stake checks of its text.
+                                    comboboxInvestment_TextChanged(null, null);
 
                                     var boParams = ApplicationController.Instance.GetBoLastParams(_symbolInfo.Symbol);
                                     if (boParams != null)
@@ -401,15 +401,16 @@ namespace SelveRo.Launcher.Windows
                 try
                 {
                     // Times one GetServerInfo round trip. Half of it is taken as the delay from
-                    // the server reading its clock until the reply arrives.
+                    // the server reading its clock until the reply arrives, by which that clock
+                    // has moved on.
                     DateTime localTimeStart = DateTime.UtcNow;
                     ServerInfo serverInfo = ApplicationController.Instance.GetServerInfo();
                     DateTime localTimeEnd = DateTime.UtcNow;
                     TimeSpan rpcAvgTime = TimeSpan.FromTicks((localTimeEnd - localTimeStart).Ticks / 2);
                     // serverInfo.Time is shifted by TimeZone hours to get server UTC. Example: a
-                    // 400 ms round trip and server UTC 3 s ahead of localTimeEnd gives round(3 −
+                    // 400 ms round trip and server UTC 3 s ahead of localTimeEnd gives round(3 +
                     // 0.2) = 3.
-                    _serverTimeDiff = (int)Math.Round((serverInfo.Time.AddHours(-serverInfo.TimeZone) - localTimeEnd).TotalSeconds - rpcAvgTime.TotalSeconds);
+                    _serverTimeDiff = (int)Math.Round((serverInfo.Time.AddHours(-serverInfo.TimeZone) - localTimeEnd).TotalSeconds + rpcAvgTime.TotalSeconds);
                 }
                 catch (Exception exc)
                 {
