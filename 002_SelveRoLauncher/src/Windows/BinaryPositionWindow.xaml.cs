@@ -1354,8 +1354,10 @@ namespace SelveRo.Launcher.Windows
                     // Only the first successful reply is applied. Once _positionInfo is set, later
                     // periodic or repeated requests return here without touching the UI, so expiry
                     // and early close must clear _positionInfo first to get the final state shown.
-                    // A null reply is not applied, so the two-second retry goes on.
-                    if (_positionInfo != null || positionInfo == null)
+                    // A null reply is not applied while the timer runs, so its two-second retry
+                    // goes on; with the timer stopped no retry would come, and it still ends in
+                    // the error path.
+                    if (_positionInfo != null || (positionInfo == null && _refreshTimerUI.IsEnabled))
                     {
                         return;
                     }
