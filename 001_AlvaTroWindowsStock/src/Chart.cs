@@ -818,8 +818,8 @@ namespace AlvaTro.Windows.Stock
             EventBullet prevBullet = null;
             foreach (EventBullet bullet in bullets)
             {
-                double valueYCoordinate = double.NaN;
-                double toValueYCoordinate = double.NaN;
+                double value = double.NaN;
+                double toValue = double.NaN;
                 var dataItem = bullet.DataItem;
                 // A bullet without a date is placed at StartDate for value lookup, and its X is
                 // later forced to the left edge.
@@ -834,31 +834,31 @@ namespace AlvaTro.Windows.Stock
                 // is on but PercentValue is NaN, Value is skipped and the graph value is used.
                 if (RecalculateValues && !double.IsNaN(dataItem.PercentValue))
                 {
-                    valueYCoordinate = dataItem.PercentValue;
+                    value = dataItem.PercentValue;
                     if (!double.IsNaN(dataItem.ToPercentValue))
                     {
-                        toValueYCoordinate = dataItem.ToPercentValue;
+                        toValue = dataItem.ToPercentValue;
                     }
                 }
                 else if (!RecalculateValues && !double.IsNaN(dataItem.Value))
                 {
-                    valueYCoordinate = dataItem.Value;
+                    value = dataItem.Value;
                     if (!double.IsNaN(dataItem.ToValue))
                     {
-                        toValueYCoordinate = dataItem.ToValue;
+                        toValue = dataItem.ToValue;
                     }
                 }
                 else if (bullet.Graph != null)
                 {
-                    valueYCoordinate = bullet.Graph.AdjustValue(bullet.Graph.GetValueAtDate(dateTime));
+                    value = bullet.Graph.AdjustValue(bullet.Graph.GetValueAtDate(dateTime));
                 }
 
-                if (!double.IsNaN(valueYCoordinate) || bullet.CalculatedOnAxis)
+                if (!double.IsNaN(value) || bullet.CalculatedOnAxis)
                 {
                     Graph graph = bullet.Graph != null ? bullet.Graph : Graphs.Count > 0 ? Graphs[0] : null;
                     if (graph != null)
                     {
-                        Point p = GetValueCoordinates(graph, dateTime, valueYCoordinate);
+                        Point p = GetValueCoordinates(graph, dateTime, value);
                         double minValue;
                         double maxValue;
                         if (graph.ValueAxis == GraphValueAxis.Left)
@@ -878,15 +878,15 @@ namespace AlvaTro.Windows.Stock
                         {
                             toPoint.X = DateTimeAxis.GetCoordinateByValue(toDateTime.Value);
                         }
-                        if (!double.IsNaN(toValueYCoordinate))
+                        if (!double.IsNaN(toValue))
                         {
                             if (graph.ValueAxis == GraphValueAxis.Left)
                             {
-                                toPoint.Y = LeftValueAxis.GetCoordinateByValue(toValueYCoordinate);
+                                toPoint.Y = LeftValueAxis.GetCoordinateByValue(toValue);
                             }
                             else
                             {
-                                toPoint.Y = RightValueAxis.GetCoordinateByValue(toValueYCoordinate);
+                                toPoint.Y = RightValueAxis.GetCoordinateByValue(toValue);
                             }
                         }
 
@@ -1266,19 +1266,18 @@ namespace AlvaTro.Windows.Stock
             DateTimeAxis.Chart = this;
             // The date axis follows the chart's visible range through bindings, not through copied
             // values.
-            Binding binding = new Binding();
-            binding.Source = this;
-            binding.Path = new PropertyPath("StartDate");
-            DateTimeAxis.SetBinding(DateTimeAxis.StartDateProperty, binding);
-            Binding binding2 = new Binding();
-            binding2.Source = this;
-            binding2.Path = new PropertyPath("EndDate");
-            DateTimeAxis.SetBinding(DateTimeAxis.EndDateProperty, binding2);
+            Binding startDateBinding = new Binding();
+            startDateBinding.Source = this;
+            startDateBinding.Path = new PropertyPath("StartDate");
+            DateTimeAxis.SetBinding(DateTimeAxis.StartDateProperty, startDateBinding);
+            Binding endDateBinding = new Binding();
+            endDateBinding.Source = this;
+            endDateBinding.Path = new PropertyPath("EndDate");
+            DateTimeAxis.SetBinding(DateTimeAxis.EndDateProperty, endDateBinding);
             DateTimeAxis.InvalidateMeasure();
 
             if (ChartCanvas != null)
             {
-                Border border = (Border)ChartCanvas.Parent;
                 if (LeftValueAxis != null)
                 {
                     LeftValueAxis.Length = PlotAreaInnerSize.Height;
@@ -1335,7 +1334,7 @@ namespace AlvaTro.Windows.Stock
         /// <returns></returns>
         public Point GetGraphStartPoint(Graph graph)
         {
-            Point end = new Point(0, 0);
+            Point start = new Point(0, 0);
             double dy;
             if (graph.ValueAxis == GraphValueAxis.Left)
             {
@@ -1346,10 +1345,10 @@ namespace AlvaTro.Windows.Stock
                 dy = RightValueAxis.StartPointCoordinate;
             }
 
-            end.Y = dy;
-            end.X = 0;
+            start.Y = dy;
+            start.X = 0;
 
-            return end;
+            return start;
         }
 
         /// <summary>
@@ -1359,9 +1358,9 @@ namespace AlvaTro.Windows.Stock
         /// <returns></returns>
         public Point GetGraphEndPoint(Graph graph)
         {
-            Point start = GetGraphStartPoint(graph);
-            start.X = DateTimeAxis.Length;
-            return start;
+            Point end = GetGraphStartPoint(graph);
+            end.X = DateTimeAxis.Length;
+            return end;
         }
 
         /// <summary>
