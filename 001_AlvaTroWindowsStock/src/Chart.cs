@@ -1071,7 +1071,7 @@ namespace AlvaTro.Windows.Stock
         {
             // The list is copied before the loop because removing from Children while enumerating
             // it would fail.
-            List<EventBullet> bullets = ChartCanvas.Children.OfType<EventBullet>().Cast<EventBullet>().ToList();
+            List<EventBullet> bullets = ChartCanvas.Children.OfType<EventBullet>().ToList();
             foreach (EventBullet bullet in bullets)
             {
                 Graph graph = bullet.Graph != null ? bullet.Graph : Graphs.Count > 0 ? Graphs[0] : null;
@@ -1106,8 +1106,7 @@ namespace AlvaTro.Windows.Stock
         {
             if (LeftValueAxis != null)
             {
-                IEnumerable<Graph> graphs = Graphs.Where((Graph g) => g.ValueAxis == GraphValueAxis.Left);
-                LeftValueAxis.Graphs = graphs.Cast<Graph>().ToList();
+                LeftValueAxis.Graphs = Graphs.Where(g => g.ValueAxis == GraphValueAxis.Left).ToList();
                 // Without a grid of its own, the axis uses a default grid's CountHint.
                 LeftValueAxis.SetMinMax(StartDate, EndDate, LeftValueAxisGrid == null ? new ValueGrid().CountHint : LeftValueAxisGrid.CountHint);
 
@@ -1127,8 +1126,7 @@ namespace AlvaTro.Windows.Stock
             }
             if (RightValueAxis != null)
             {
-                IEnumerable<Graph> graphs = Graphs.Where((Graph g) => g.ValueAxis == GraphValueAxis.Right);
-                RightValueAxis.Graphs = graphs.Cast<Graph>().ToList();
+                RightValueAxis.Graphs = Graphs.Where(g => g.ValueAxis == GraphValueAxis.Right).ToList();
                 RightValueAxis.SetMinMax(StartDate, EndDate, RightValueAxisGrid == null ? new ValueGrid().CountHint : RightValueAxisGrid.CountHint);
                 if (_isArranging == 0)
                 {
@@ -1210,7 +1208,7 @@ namespace AlvaTro.Windows.Stock
             // Both value axes are always created, even with no graphs on that side, so later code
             // can read their bounds without null checks. An axis with no graphs is collapsed
             // instead.
-            IEnumerable<Graph> graphs = Graphs.Where((Graph g) => g.ValueAxis == GraphValueAxis.Left);
+            IEnumerable<Graph> graphs = Graphs.Where(g => g.ValueAxis == GraphValueAxis.Left);
             if (LeftValueAxis == null)
             {
                 LeftValueAxis = new ValueAxis();
@@ -1220,7 +1218,7 @@ namespace AlvaTro.Windows.Stock
             LeftValueAxis.Chart = this;
             if (graphs != null && graphs.Count() > 0)
             {
-                LeftValueAxis.Graphs = graphs.Cast<Graph>().ToList();
+                LeftValueAxis.Graphs = graphs.ToList();
                 LeftValueAxis.SetMinMax(StartDate, EndDate, LeftValueAxisGrid == null ? new ValueGrid().CountHint : LeftValueAxisGrid.CountHint);
                 LeftValueAxis.Visibility = System.Windows.Visibility.Visible;
                 LeftValueAxis.InvalidateMeasure();
@@ -1233,7 +1231,7 @@ namespace AlvaTro.Windows.Stock
                 }
             }
 
-            graphs = Graphs.Where((Graph g) => g.ValueAxis == GraphValueAxis.Right);
+            graphs = Graphs.Where(g => g.ValueAxis == GraphValueAxis.Right);
             if (RightValueAxis == null)
             {
 
@@ -1244,7 +1242,7 @@ namespace AlvaTro.Windows.Stock
             RightValueAxis.Chart = this;
             if (graphs != null && graphs.Count() > 0)
             {
-                RightValueAxis.Graphs = graphs.Cast<Graph>().ToList();
+                RightValueAxis.Graphs = graphs.ToList();
                 RightValueAxis.SetMinMax(StartDate, EndDate, RightValueAxisGrid == null ? new ValueGrid().CountHint : RightValueAxisGrid.CountHint);
                 RightValueAxis.Visibility = System.Windows.Visibility.Visible;
                 RightValueAxis.InvalidateMeasure();
