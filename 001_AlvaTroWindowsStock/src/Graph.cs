@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Markup;
 using System.Collections.Specialized;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 using AlvaTro.Windows.Stock.Data;
@@ -176,8 +175,7 @@ namespace AlvaTro.Windows.Stock
             visibleMetadata.AffectsParentMeasure = true;
             visibleMetadata.AffectsRender = true;
             visibleMetadata.PropertyChangedCallback += VisibilityProperty_Changed;
-            FrameworkPropertyMetadata visiblePropertyMetadata = visibleMetadata;
-            Graph.VisibilityProperty.OverrideMetadata(typeof(Graph), visiblePropertyMetadata);
+            Graph.VisibilityProperty.OverrideMetadata(typeof(Graph), visibleMetadata);
         }
 
         /// <summary>
@@ -1652,12 +1650,12 @@ namespace AlvaTro.Windows.Stock
                     }
                 }
 
-                DrawingHelper.DrawGeometry(drawingContext, fillBrush, null as Brush,
-                    0, null as DoubleCollection, finalGeometry as Geometry);
+                DrawingHelper.DrawGeometry(drawingContext, fillBrush, null,
+                    0, null, finalGeometry);
             }
 
-            DrawingHelper.DrawGeometry(drawingContext, null as Brush, graphBrush, this.LineThickness,
-                graphDashArray, graphVisual as Geometry);
+            DrawingHelper.DrawGeometry(drawingContext, null, graphBrush, this.LineThickness,
+                graphDashArray, graphVisual);
 
             RenderBullets(drawingContext, bullets);
 
@@ -1676,17 +1674,17 @@ namespace AlvaTro.Windows.Stock
                 // Bands lying wholly outside the plot are skipped.
                 if (from < this.Chart.PlotAreaInnerSize.Width && to > 0)
                 {
-                    RectangleGeometry val = new RectangleGeometry()
+                    RectangleGeometry band = new RectangleGeometry()
                     {
                         Rect = new Rect(to - from > 6 ? from : from - 3, 0, Math.Max(to - from, 6), this.Chart.PlotAreaInnerSize.Height)
                     };
 
                     // The fill and the line are drawn again in the event's brushes, with the band
                     // rectangle passed as a second geometry.
-                    DrawingHelper.DrawGeometry(drawingContext, evt.CalculatedFill, null as Brush, evt.CalculatedStrokeThickness,
-                        evt.CalculatedStrokeDashArray, _graphFillVisual as Geometry, val as Geometry);
-                    DrawingHelper.DrawGeometry(drawingContext, null as Brush, evt.CalculatedStroke, evt.CalculatedStrokeThickness,
-                        evt.CalculatedStrokeDashArray, graphVisual as Geometry, val as Geometry);
+                    DrawingHelper.DrawGeometry(drawingContext, evt.CalculatedFill, null, evt.CalculatedStrokeThickness,
+                        evt.CalculatedStrokeDashArray, _graphFillVisual, band);
+                    DrawingHelper.DrawGeometry(drawingContext, null, evt.CalculatedStroke, evt.CalculatedStrokeThickness,
+                        evt.CalculatedStrokeDashArray, graphVisual, band);
                 }
             }
 
@@ -1770,7 +1768,7 @@ namespace AlvaTro.Windows.Stock
                     default:
                         {
                             bulletBorderBrush = bulletBrush;
-                            bulletFillBrush = null as Brush;
+                            bulletFillBrush = null;
                             break;
                         }
                 }
@@ -1778,7 +1776,7 @@ namespace AlvaTro.Windows.Stock
                 foreach (Geometry geom in bullets.Children)
                 {
                     DrawingHelper.DrawGeometry(drawingContext, bulletBorderBrush, bulletFillBrush,
-                        this.LineThickness, null as DoubleCollection, geom);
+                        this.LineThickness, null, geom);
                 }
             }
         }
