@@ -1589,8 +1589,8 @@ namespace AlvaTro.Windows.Stock
                                 nextPeriodDate != VisibleDataItems[i + skip].Date && !this.ConnectOverGaps &&
                                 fillFigure.Segments.Count > 0)
                             {
-                                Point gep = this.Chart.GetGraphEndPoint(this);
-                                currentPoint.Y = gep.Y;
+                                Point graphEndPoint = this.Chart.GetGraphEndPoint(this);
+                                currentPoint.Y = graphEndPoint.Y;
                                 if (graphType == Stock.GraphType.Step || graphType == Stock.GraphType.StepNoRisers)
                                 {
                                     currentPoint.X += this.Chart.StepWidth / 2;
@@ -1610,8 +1610,8 @@ namespace AlvaTro.Windows.Stock
             // of the final step.
             if (fillBrush != null)
             {
-                Point gep = this.Chart.GetGraphEndPoint(this);
-                previousPoint.Y = gep.Y;
+                Point graphEndPoint = this.Chart.GetGraphEndPoint(this);
+                previousPoint.Y = graphEndPoint.Y;
                 if (graphType == Stock.GraphType.Step || graphType == Stock.GraphType.StepNoRisers)
                 {
                     previousPoint.X += this.Chart.StepWidth / 2;
@@ -1747,35 +1747,35 @@ namespace AlvaTro.Windows.Stock
                 Brush bulletBrush = BulletBrush ?? GetGraphBrush();
                 double bulletSize = BulletSize;
 
-                Brush bulletBorderBrush = null;
                 Brush bulletFillBrush = null;
+                Brush bulletBorderBrush = null;
                 switch (this.BulletType)
                 {
                     case GraphBulletType.SquareOutlined:
                     case GraphBulletType.RoundOutlined:
                         {
-                            bulletBorderBrush = bulletBrush;
-                            bulletFillBrush = this.Chart.PlotAreaBackground;
+                            bulletFillBrush = bulletBrush;
+                            bulletBorderBrush = this.Chart.PlotAreaBackground;
                             break;
                         }
                     case GraphBulletType.SquareOutline:
                     case GraphBulletType.RoundOutline:
                         {
-                            bulletBorderBrush = this.Chart.PlotAreaBackground;
-                            bulletFillBrush = bulletBrush;
+                            bulletFillBrush = this.Chart.PlotAreaBackground;
+                            bulletBorderBrush = bulletBrush;
                             break;
                         }
                     default:
                         {
-                            bulletBorderBrush = bulletBrush;
-                            bulletFillBrush = null;
+                            bulletFillBrush = bulletBrush;
+                            bulletBorderBrush = null;
                             break;
                         }
                 }
 
                 foreach (Geometry geom in bullets.Children)
                 {
-                    DrawingHelper.DrawGeometry(drawingContext, bulletBorderBrush, bulletFillBrush,
+                    DrawingHelper.DrawGeometry(drawingContext, bulletFillBrush, bulletBorderBrush,
                         this.LineThickness, null, geom);
                 }
             }
