@@ -72,7 +72,7 @@ namespace AlvaTro.Windows.Stock.Primitives {
         );
         public static readonly DependencyProperty DateFormatStringProperty = DependencyProperty.Register(
             "DateFormatString", typeof(string), typeof(EventBullet),
-            new PropertyMetadata((PropertyChangedCallback)null)
+            new PropertyMetadata(null)
         );
         public static readonly DependencyProperty BalloonVisibilityProperty = DependencyProperty.Register(
             "BalloonVisibility", typeof(Visibility), typeof(EventBullet),
@@ -751,8 +751,7 @@ namespace AlvaTro.Windows.Stock.Primitives {
                 if (CalculatedStrokeDashArray != null) {
                     DoubleCollection coll = new DoubleCollection();
                     foreach (double dValue in CalculatedStrokeDashArray) {
-                        double value = Convert.ToDouble(dValue);
-                        coll.Add(value);
+                        coll.Add(dValue);
                     }
                     bulletLine.StrokeDashArray = coll;
                 }
@@ -807,8 +806,7 @@ namespace AlvaTro.Windows.Stock.Primitives {
                 if (CalculatedStrokeDashArray != null) {
                     DoubleCollection coll = new DoubleCollection();
                     foreach (double dValue in CalculatedStrokeDashArray) {
-                        double value = Convert.ToDouble(dValue);
-                        coll.Add(value);
+                        coll.Add(dValue);
                     }
                     bulletLine.StrokeDashArray = coll;
                 }
@@ -969,8 +967,8 @@ namespace AlvaTro.Windows.Stock.Primitives {
                     Height = Math.Abs(BandWidth),
                     Width = Chart.PlotAreaInnerSize.Width
                 };
-                band.SetValue(Canvas.LeftProperty, (double)valueX1);
-                band.SetValue(Canvas.TopProperty, (double)valueY1);
+                band.SetValue(Canvas.LeftProperty, valueX1);
+                band.SetValue(Canvas.TopProperty, valueY1);
 
                 ContentCanvas.Children.Add(band);
 
@@ -986,8 +984,7 @@ namespace AlvaTro.Windows.Stock.Primitives {
                 if (CalculatedStrokeDashArray != null) {
                     DoubleCollection coll = new DoubleCollection();
                     foreach (double dValue in CalculatedStrokeDashArray) {
-                        double value = Convert.ToDouble(dValue);
-                        coll.Add(value);
+                        coll.Add(dValue);
                     }
                     bulletLine1.StrokeDashArray = coll;
                 }
@@ -1005,8 +1002,7 @@ namespace AlvaTro.Windows.Stock.Primitives {
                 if (CalculatedStrokeDashArray != null) {
                     DoubleCollection coll = new DoubleCollection();
                     foreach (double dValue in CalculatedStrokeDashArray) {
-                        double value = Convert.ToDouble(dValue);
-                        coll.Add(value);
+                        coll.Add(dValue);
                     }
                     bulletLine2.StrokeDashArray = coll;
                 }
@@ -1049,8 +1045,8 @@ namespace AlvaTro.Windows.Stock.Primitives {
                     Width = Math.Abs(BandWidth),
                     Height = Chart.PlotAreaInnerSize.Height,
                 };
-                band.SetValue(Canvas.LeftProperty, (double)valueX1);
-                band.SetValue(Canvas.TopProperty, (double)valueY1);
+                band.SetValue(Canvas.LeftProperty, valueX1);
+                band.SetValue(Canvas.TopProperty, valueY1);
 
                 ContentCanvas.Children.Add(band);
 
@@ -1067,8 +1063,7 @@ namespace AlvaTro.Windows.Stock.Primitives {
                     if (CalculatedStrokeDashArray != null) {
                         DoubleCollection coll = new DoubleCollection();
                         foreach (double dValue in CalculatedStrokeDashArray) {
-                            double value = Convert.ToDouble(dValue);
-                            coll.Add(value);
+                            coll.Add(dValue);
                         }
                         bulletLine1.StrokeDashArray = coll;
                     }
@@ -1086,8 +1081,7 @@ namespace AlvaTro.Windows.Stock.Primitives {
                     if (CalculatedStrokeDashArray != null) {
                         DoubleCollection coll = new DoubleCollection();
                         foreach (double dValue in CalculatedStrokeDashArray) {
-                            double value = Convert.ToDouble(dValue);
-                            coll.Add(value);
+                            coll.Add(dValue);
                         }
                         bulletLine2.StrokeDashArray = coll;
                     }
