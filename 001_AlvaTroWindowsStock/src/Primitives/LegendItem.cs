@@ -138,7 +138,7 @@ namespace AlvaTro.Windows.Stock.Primitives
                     // rule.
                     LegendItemType itemType = (CurrentDataItem == null) ? this.PeriodItemType : this.ItemType;
 
-                    double v1 = dataItem.GetValue(this.Graph.DataField, this.Graph.PeriodValue);
+                    double value = dataItem.GetValue(this.Graph.DataField, this.Graph.PeriodValue);
                     if (itemType == LegendItemType.ValueChange)
                     {
                         // For a single item the change is worked out by the graph from the value.
@@ -146,26 +146,26 @@ namespace AlvaTro.Windows.Stock.Primitives
                         // the end date.
                         if (CurrentDataItem != null)
                         {
-                            v1 = this.Graph.GetValueChange(v1);
+                            value = this.Graph.GetValueChange(value);
                         }
                         else
                         {
-                            v1 = this.Graph.ActiveDataSet.GetPeriodValueChange(this.Graph.DataField, this.Graph.PeriodValue, this.Graph.Chart.StartDate.GetGroupingDateTime(this.Graph.Chart.GroupingInterval), this.Graph.Chart.EndDate);
+                            value = this.Graph.ActiveDataSet.GetPeriodValueChange(this.Graph.DataField, this.Graph.PeriodValue, this.Graph.Chart.StartDate.GetGroupingDateTime(this.Graph.Chart.GroupingInterval), this.Graph.Chart.EndDate);
                         }
                     }
                     else if (itemType == LegendItemType.PercentChange)
                     {
                         if (CurrentDataItem != null)
                         {
-                            v1 = this.Graph.GetPercentChange(v1);
+                            value = this.Graph.GetPercentChange(value);
                         }
                         else
                         {
-                            v1 = this.Graph.ActiveDataSet.GetPeriodPercentChange(this.Graph.DataField, this.Graph.PeriodValue, this.Graph.Chart.StartDate.GetGroupingDateTime(this.Graph.Chart.GroupingInterval), this.Graph.Chart.EndDate);
+                            value = this.Graph.ActiveDataSet.GetPeriodPercentChange(this.Graph.DataField, this.Graph.PeriodValue, this.Graph.Chart.StartDate.GetGroupingDateTime(this.Graph.Chart.GroupingInterval), this.Graph.Chart.EndDate);
                         }
                     }
 
-                    SetValue(FormattedValueProperty, v1.ToString(valueFormatString));
+                    SetValue(FormattedValueProperty, value.ToString(valueFormatString));
                     // Each brush falls back in a chain: up and down fall back to the legend's
                     // ValueForeground, which falls back to this control's Foreground.
                     Brush normalBrush = this.Legend.ValueForeground ?? this.Foreground;
@@ -180,7 +180,7 @@ namespace AlvaTro.Windows.Stock.Primitives
                         case LegendItemType.PercentChange:
                             // Zero change uses the normal brush. For example, +1.5 uses upBrush
                             // and -0.2 uses downBrush.
-                            SetValue(ValueForegroundProperty, v1 == 0 ? normalBrush : v1 > 0 ? upBrush : downBrush);
+                            SetValue(ValueForegroundProperty, value == 0 ? normalBrush : value > 0 ? upBrush : downBrush);
                             break;
                         case LegendItemType.OpenClose:
                         case LegendItemType.Ohlc:
