@@ -194,12 +194,12 @@ namespace AlvaTro.Windows.Stock.Data
         {
             // Takes the first item at or after startDate and the last item at or before endDate,
             // in list order. The result depends on Items being sorted.
-            var item1 = Items.FirstOrDefault(f => f.Date >= startDate);
-            var item2 = Items.LastOrDefault(f => f.Date <= endDate);
-            if (item1 != null && item2 != null)
+            var firstItem = Items.FirstOrDefault(f => f.Date >= startDate);
+            var lastItem = Items.LastOrDefault(f => f.Date <= endDate);
+            if (firstItem != null && lastItem != null)
             {
                 // Returns NaN when either end has no matching item.
-                return item2.GetValue(dataField, periodValue) - item1.GetValue(dataField, periodValue);
+                return lastItem.GetValue(dataField, periodValue) - firstItem.GetValue(dataField, periodValue);
             }
             return Double.NaN;
         }
@@ -214,14 +214,14 @@ namespace AlvaTro.Windows.Stock.Data
         /// <returns></returns>
         public double GetPeriodPercentChange(DataItemField dataField, PeriodValue periodValue, DateTime startDate, DateTime endDate)
         {
-            var item1 = Items.FirstOrDefault(f => f.Date >= startDate);
-            var item2 = Items.LastOrDefault(f => f.Date <= endDate);
-            if (item1 != null && item2 != null)
+            var firstItem = Items.FirstOrDefault(f => f.Date >= startDate);
+            var lastItem = Items.LastOrDefault(f => f.Date <= endDate);
+            if (firstItem != null && lastItem != null)
             {
                 // Example: a first value of 50 and a last value of 55 give 55 / 50 * 100 - 100 =
                 // 10. A first value of 0 makes the double division yield infinity or NaN instead
                 // of throwing.
-                return item2.GetValue(dataField, periodValue) / item1.GetValue(dataField, periodValue) * 100.0 - 100.0;
+                return lastItem.GetValue(dataField, periodValue) / firstItem.GetValue(dataField, periodValue) * 100.0 - 100.0;
             }
             return Double.NaN;
         }
