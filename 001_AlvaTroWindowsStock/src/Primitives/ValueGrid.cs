@@ -105,7 +105,7 @@ namespace AlvaTro.Windows.Stock.Primitives
                 int dGridValue = 1;
                 int beginLocation=0;
 
-                bool onGround = false;
+                bool atPowersOfTen = false;
                 double prevY = 0;
                 double lastY = double.NaN;
 
@@ -125,7 +125,7 @@ namespace AlvaTro.Windows.Stock.Primitives
                     // at 1, 10, 100 and 1000; with min 10 and max 10000 they are 1 and 4.
                     if (logExt > 2)
                     {
-                        onGround = true;
+                        atPowersOfTen = true;
                         gridCount = (int)Math.Floor(Math.Log10(max));
                         beginLocation = (int)Math.Ceiling(Math.Log10(min));
                     }
@@ -161,7 +161,7 @@ namespace AlvaTro.Windows.Stock.Primitives
                         if (hl == 0)
                             hl = Axis.MinReal;
 
-                        if (onGround)
+                        if (atPowersOfTen)
                             hl = Math.Pow(10.0, i);
                     }
 
