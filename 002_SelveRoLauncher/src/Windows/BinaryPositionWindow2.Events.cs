@@ -38,7 +38,7 @@ namespace SelveRo.Launcher.Windows
         /// Loads symbols off the UI thread; async void, so failures must be caught here or they
         /// would reach the dispatcher.
         /// </summary>
-        private async void Window_Loaded_0(object sender, RoutedEventArgs e)
+        private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             try
             {

@@ -309,11 +309,11 @@ namespace SelveRo.Launcher.Windows
                         // type from the last parameters then overrides it if it is present.
                         comboboxBinaryGameType.SelectedIndex = 0;                        
 
-                        var botParams = ApplicationController.Instance.GetBoLastParams(_symbolInfo.Symbol);
+                        var boParams = ApplicationController.Instance.GetBoLastParams(_symbolInfo.Symbol);
 
-                        if(botParams != null)
+                        if(boParams != null)
                         {
-                            comboboxBinaryGameType.SelectedItem = botParams.GameType;
+                            comboboxBinaryGameType.SelectedItem = boParams.GameType;
                         }
                     }
 
