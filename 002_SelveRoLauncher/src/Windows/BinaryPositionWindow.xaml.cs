@@ -116,7 +116,7 @@ namespace SelveRo.Launcher.Windows
                 _symbolInfo.Symbol = symbol;
                 _symbolInfo.Precision = symbol.Contains("JPY") ? 3 : 5;
                 _symbolInfo.Multiply = Math.Pow(10, _symbolInfo.Precision);
-                _symbolInfo.PointSize = Math.Round(1d / _symbolInfo.Multiply, (int)_symbolInfo.Precision);
+                _symbolInfo.PointSize = Math.Round(1d / _symbolInfo.Multiply, _symbolInfo.Precision);
             }
             _positionId = 0;
 
@@ -158,7 +158,7 @@ namespace SelveRo.Launcher.Windows
                 _symbolInfo.Symbol = symbol;
                 _symbolInfo.Precision = symbol.Contains("JPY") ? 3 : 5;
                 _symbolInfo.Multiply = Math.Pow(10, _symbolInfo.Precision);
-                _symbolInfo.PointSize = Math.Round(1d / _symbolInfo.Multiply, (int)_symbolInfo.Precision);
+                _symbolInfo.PointSize = Math.Round(1d / _symbolInfo.Multiply, _symbolInfo.Precision);
             }
             _positionId = positionId;
 
@@ -194,7 +194,7 @@ namespace SelveRo.Launcher.Windows
                 _symbolInfo.Symbol = symbol;
                 _symbolInfo.Precision = symbol.Contains("JPY") ? 3 : 5;
                 _symbolInfo.Multiply = Math.Pow(10, _symbolInfo.Precision);
-                _symbolInfo.PointSize = Math.Round(1d / _symbolInfo.Multiply, (int)_symbolInfo.Precision);
+                _symbolInfo.PointSize = Math.Round(1d / _symbolInfo.Multiply, _symbolInfo.Precision);
             }
             _positionId = positionId;
 
@@ -606,9 +606,9 @@ namespace SelveRo.Launcher.Windows
 
         void InitializeTickChart()
         {
-            tickChart1.ValuesPrecision = (int)_symbolInfo.Precision;
-            tickChart2.ValuesPrecision = (int)_symbolInfo.Precision;
-            tickChart3.ValuesPrecision = (int)_symbolInfo.Precision;
+            tickChart1.ValuesPrecision = _symbolInfo.Precision;
+            tickChart2.ValuesPrecision = _symbolInfo.Precision;
+            tickChart3.ValuesPrecision = _symbolInfo.Precision;
 
             List<TickEventArgs> ticks = ApplicationController.Instance.TicksCache.GetTicks(_symbolInfo.Symbol);
 
@@ -634,7 +634,7 @@ namespace SelveRo.Launcher.Windows
 
         void InitializeTickChartPosition()
         {
-            tickChart3.ValuesPrecision = (int)_symbolInfo.Precision;
+            tickChart3.ValuesPrecision = _symbolInfo.Precision;
 
             List<TickEventArgs> ticks = ApplicationController.Instance.TicksCache.GetTicks(_symbolInfo.Symbol);
 
@@ -1192,8 +1192,8 @@ namespace SelveRo.Launcher.Windows
                     return;
                 }
 
-                double doubleRangePriceMin = Math.Round(updownPriceMin.Value.Value, (int)_symbolInfo.Precision);
-                double doubleRangePriceMax = Math.Round(updownPriceMax.Value.Value, (int)_symbolInfo.Precision);
+                double doubleRangePriceMin = Math.Round(updownPriceMin.Value.Value, _symbolInfo.Precision);
+                double doubleRangePriceMax = Math.Round(updownPriceMax.Value.Value, _symbolInfo.Precision);
 
                 int range = (int)Math.Round(doubleRangePriceMax * _symbolInfo.Multiply) - (int)Math.Round(doubleRangePriceMin * _symbolInfo.Multiply);
 

@@ -120,8 +120,8 @@ namespace SelveRo.Launcher.Windows
 
                 // Prices are cut to the symbol precision before any point arithmetic, and these
                 // rounded values are what gets sent to the server.
-                double priceMin = Math.Round(updownPriceMin.Value.Value, (int)_symbolInfo.Precision);
-                double priceMax = Math.Round(updownPriceMax.Value.Value, (int)_symbolInfo.Precision);
+                double priceMin = Math.Round(updownPriceMin.Value.Value, _symbolInfo.Precision);
+                double priceMax = Math.Round(updownPriceMax.Value.Value, _symbolInfo.Precision);
 
                 // The range is counted in points, not price units: prices are scaled by Multiply
                 // and rounded separately, so with Multiply 100000, 1.23450 to 1.23480 gives 30
