@@ -726,7 +726,7 @@ namespace SelveRo.Launcher.Windows
             // rely on.
             if (tickChart2.HorizontalLines.Count == 0)
             {
-                TickChart.HorizontalLine minToMidLine = new TickChart.HorizontalLine()
+                TickChart.HorizontalLine minLine = new TickChart.HorizontalLine()
                 {
                     ShowAlways = true,
                     Stroke = Brushes.LightGreen,
@@ -738,7 +738,7 @@ namespace SelveRo.Launcher.Windows
                     HeaderFontSize = 12,
                     HeaderDrawStyle = TickChart.HorizontalLineHeaderDrawStyle.BelowLineAtLeft,
                 };
-                TickChart.HorizontalLine minToMaxLine = new TickChart.HorizontalLine()
+                TickChart.HorizontalLine maxLine = new TickChart.HorizontalLine()
                 {
                     ShowAlways = true,
                     Stroke = Brushes.LightGreen,
@@ -751,8 +751,8 @@ namespace SelveRo.Launcher.Windows
                     HeaderDrawStyle = TickChart.HorizontalLineHeaderDrawStyle.AboveLineAtLeft,
                 };
 
-                tickChart2.HorizontalLines.Add(minToMidLine);
-                tickChart2.HorizontalLines.Add(minToMaxLine);
+                tickChart2.HorizontalLines.Add(minLine);
+                tickChart2.HorizontalLines.Add(maxLine);
 
             }
 
@@ -1395,7 +1395,7 @@ namespace SelveRo.Launcher.Windows
 
                             if (_positionInfo.PositionType == BinaryPositionType.Range)
                             {
-                                TickChart.HorizontalLine minToMidLine = new TickChart.HorizontalLine()
+                                TickChart.HorizontalLine minLine = new TickChart.HorizontalLine()
                                 {
                                     ShowAlways = true,
                                     Stroke = Brushes.LightGreen,
@@ -1407,7 +1407,7 @@ namespace SelveRo.Launcher.Windows
                                     HeaderFontSize = 12,
                                     HeaderDrawStyle = TickChart.HorizontalLineHeaderDrawStyle.BelowLineAtLeft,
                                 };
-                                TickChart.HorizontalLine minToMaxLine = new TickChart.HorizontalLine()
+                                TickChart.HorizontalLine maxLine = new TickChart.HorizontalLine()
                                 {
                                     ShowAlways = true,
                                     Stroke = Brushes.LightGreen,
@@ -1421,13 +1421,13 @@ namespace SelveRo.Launcher.Windows
                                 };
                                 if (_positionInfo.RangePriceMin == _positionInfo.RangePriceMax)
                                 {
-                                    minToMaxLine.Header = Strings.GEN_PredictedPrice;
-                                    minToMidLine.ValueDrawStyle = TickChart.HorizontalLineValueDrawStyle.None;
-                                    minToMidLine.HeaderDrawStyle = TickChart.HorizontalLineHeaderDrawStyle.None;
+                                    maxLine.Header = Strings.GEN_PredictedPrice;
+                                    minLine.ValueDrawStyle = TickChart.HorizontalLineValueDrawStyle.None;
+                                    minLine.HeaderDrawStyle = TickChart.HorizontalLineHeaderDrawStyle.None;
                                 }
 
-                                tickChart3.HorizontalLines.Add(minToMidLine);
-                                tickChart3.HorizontalLines.Add(minToMaxLine);
+                                tickChart3.HorizontalLines.Add(minLine);
+                                tickChart3.HorizontalLines.Add(maxLine);
                                 tickChart3.AdjustAxis();
                             }
                             else
