@@ -231,15 +231,15 @@ namespace SelveRo.Launcher.Windows
 
                 // Only symbols that have local symbol info are listed, because the asset selection
                 // handler reads Precision from that info.
-                string[] symbolInfos = symbols.Where(s => ApplicationController.Instance.GetSymbolInfo(s.Symbol) != null).Select(s => s.Symbol).ToArray();
+                string[] symbolNames = symbols.Where(s => ApplicationController.Instance.GetSymbolInfo(s.Symbol) != null).Select(s => s.Symbol).ToArray();
 
-                comboboxAsset.ItemsSource = symbolInfos;
+                comboboxAsset.ItemsSource = symbolNames;
 
                 if (_symbolInfo != null)
                 {
-                    for (int i = 0; i < symbolInfos.Length; ++i)
+                    for (int i = 0; i < symbolNames.Length; ++i)
                     {
-                        if (symbolInfos[i] == _symbolInfo.Symbol)
+                        if (symbolNames[i] == _symbolInfo.Symbol)
                         {
                             comboboxAsset.SelectedIndex = i;
                             break;
@@ -471,19 +471,18 @@ namespace SelveRo.Launcher.Windows
             {
                 try
                 {
-                    var t1 = DateTime.UtcNow;
+                    var utcBeforeReq = DateTime.UtcNow;
                     var serverInfo = ApplicationController.Instance.GetServerInfo();
-                    var t2 = DateTime.UtcNow;
+                    var utcAfterReq = DateTime.UtcNow;
 
                     // the server clock went on for this time while its reply passed to this PC
-                    var t = (t2 - t1).Ticks / 2;
-                    var latency = TimeSpan.FromTicks(t);
+                    var latency = TimeSpan.FromTicks((utcAfterReq - utcBeforeReq).Ticks / 2);
 
                     // Server local time minus its TimeZone hours gives server UTC, which is then
                     // compared with local UTC and advanced by the one-way latency. Example: a 400
                     // ms round trip gives 200 ms latency; server UTC 12:00:10 against local
                     // 12:00:05 gives 5 + 0.2 = 5.2, which rounds to a 5 s offset.
-                    _serverTimeDiff = (int)Math.Round((serverInfo.Time.AddHours(-serverInfo.TimeZone) - t2).TotalSeconds + latency.TotalSeconds);
+                    _serverTimeDiff = (int)Math.Round((serverInfo.Time.AddHours(-serverInfo.TimeZone) - utcAfterReq).TotalSeconds + latency.TotalSeconds);
                 }
                 catch (Exception)
                 {
@@ -748,9 +747,7 @@ namespace SelveRo.Launcher.Windows
 
                 try
                 {
-                    Func<BinaryPositionInfo> f = () => ApplicationController.Instance.CloseBinaryPosition(_tradeModel.TradeId);
-
-                    await Task.Run(f);
+                    await Task.Run(() => ApplicationController.Instance.CloseBinaryPosition(_tradeModel.TradeId));
 
                     // The timer may have finalised the position while the request ran.
                     if (!IsLoaded || _tradeModel == null)
