@@ -156,24 +156,24 @@ namespace SelveRo.Launcher.Windows
             {
                 try
                 {
-                    var clientTime1 = DateTime.UtcNow;
+                    var utcBeforeReq = DateTime.UtcNow;
                     var serverInfo = ApplicationController.Instance.GetServerInfo();
-                    var clientTime2 = DateTime.UtcNow;
+                    var utcAfterReq = DateTime.UtcNow;
 
                     // Half the round-trip time of the GetServerInfo call is taken as the one-way
                     // delay. For example, a 400 ms round trip gives 200 ms, which is added to the
                     // offset below, since the server clock moved on while the reply travelled.
-                    var mean = TimeSpan.FromTicks((clientTime2 - clientTime1).Ticks / 2);
+                    var latency = TimeSpan.FromTicks((utcAfterReq - utcBeforeReq).Ticks / 2);
                     // The server clock is brought to UTC by subtracting its TimeZone hours and
                     // then compared with the client's UTC time after the reply. For example, a
                     // server time of 14:00 at TimeZone 2 and a client time of 11:59:50 give a
                     // shift of +10 s.
-                    var shift = serverInfo.Time.AddHours(-serverInfo.TimeZone) - clientTime2;
+                    var shift = serverInfo.Time.AddHours(-serverInfo.TimeZone) - utcAfterReq;
 
                     // This is stored as whole seconds, rounded. It is written from a pool thread,
                     // and if GetServerInfo throws, the exception is swallowed and the previous
                     // value (0 on first use) is kept.
-                    _serverTimeDiff = (int)Math.Round((shift.TotalSeconds + mean.TotalSeconds));
+                    _serverTimeDiff = (int)Math.Round((shift.TotalSeconds + latency.TotalSeconds));
                     _serverTimeDiff += 1;   // Adds 1 seconds to be safer
                 }
                 catch (Exception) { }
@@ -257,10 +257,10 @@ namespace SelveRo.Launcher.Windows
                     // while looping. Any trade found in neither server list is treated as closed.
                     foreach (Model.BinaryTradeModel position in _openedPositions.ToArray())
                     {
-                        TradePlatformAdapter.Objects.BinaryPositionInfo p1 = positions.FirstOrDefault(p => p.MTPositionId == position.TradeId);
-                        TradePlatformAdapter.Objects.BinaryPendingOrderInfo p2 = pendingOrders.FirstOrDefault(p => p.MTOrderId == position.TradeId);
+                        TradePlatformAdapter.Objects.BinaryPositionInfo serverPosition = positions.FirstOrDefault(p => p.MTPositionId == position.TradeId);
+                        TradePlatformAdapter.Objects.BinaryPendingOrderInfo serverPendingOrder = pendingOrders.FirstOrDefault(p => p.MTOrderId == position.TradeId);
 
-                        if (p1 == null && p2 == null)
+                        if (serverPosition == null && serverPendingOrder == null)
                         {
                             _openedPositions.Remove(position);
                             hasClosedPosition = true;
@@ -369,7 +369,7 @@ namespace SelveRo.Launcher.Windows
                     if (tradeItem.IsPending)
                     {
                         ContextMenu contextMenu = this.FindResource("contextMenuPosition") as ContextMenu;
-                        contextMenu.PlacementTarget = sender as DataGridRow;
+                        contextMenu.PlacementTarget = row;
                         contextMenu.IsOpen = true;
                     }
                 }
