@@ -81,8 +81,8 @@ namespace SelveRo.Launcher.Windows
                 // Before a position is opened, the payout list is refreshed only during seconds
                 // 1–8 of each server minute. The 5-second gap below limits this to at most two
                 // refreshes in that window.
-                int currentLocalTimeSec = currentLocalTime.AddSeconds(_serverTimeDiff).Second;
-                if (currentLocalTimeSec > 0 && currentLocalTimeSec < 9)
+                int currentServerSecond = currentLocalTime.AddSeconds(_serverTimeDiff).Second;
+                if (currentServerSecond > 0 && currentServerSecond < 9)
                 {
                     if ((currentLocalTime - _lastExpirationsRefreshTime).TotalSeconds > 5)
                     {
@@ -337,22 +337,22 @@ namespace SelveRo.Launcher.Windows
                 {
                     try
                     {
-                        var positions = ApplicationController.Instance.GetBinaryPositionTypes(_symbolInfo.Symbol);
+                        var positionTypes = ApplicationController.Instance.GetBinaryPositionTypes(_symbolInfo.Symbol);
                         this.Dispatcher.Invoke(new Action(() =>
                         {
-                            if (positions != null)
+                            if (positionTypes != null)
                             {
-                                if (positions.Contains(BinaryPositionType.Up))
+                                if (positionTypes.Contains(BinaryPositionType.Up))
                                 {
                                     comboboxBinaryGameType.Items.Add(BinaryGameType.UpDown);
                                 }
 
-                                if (positions.Contains(BinaryPositionType.Big))
+                                if (positionTypes.Contains(BinaryPositionType.Big))
                                 {
                                     comboboxBinaryGameType.Items.Add(BinaryGameType.BigSmall);
                                 }
 
-                                if (positions.Contains(BinaryPositionType.Even))
+                                if (positionTypes.Contains(BinaryPositionType.Even))
                                 {
                                     comboboxBinaryGameType.Items.Add(BinaryGameType.EvenOdd);
                                 }
@@ -518,16 +518,16 @@ namespace SelveRo.Launcher.Windows
                 {
                     try
                     {
-                        var newPostionInfo = ApplicationController.Instance.OpenBinaryPosition(symbol, investment, period, positionType);
+                        var positionData = ApplicationController.Instance.OpenBinaryPosition(symbol, investment, period, positionType);
                         this.Dispatcher.Invoke(new Action(() =>
                             {
-                                if (newPostionInfo != null)
+                                if (positionData != null)
                                 {
                                     // The last parameters are saved only after the server accepts
                                     // the position, so they are restored the next time the window
                                     // opens.
                                     ApplicationController.Instance.SetBoLastParams(symbol, GetCurrentBinaryGameType(), investment, period);
-                                    _positionId = newPostionInfo.Id;
+                                    _positionId = positionData.Id;
                                     SwitchToViewPosition();
                                 }
                                 else
@@ -675,10 +675,9 @@ namespace SelveRo.Launcher.Windows
             // 50 s.
             if (_positionInfo.ManualCloseMode != ManualCloseMode.Disabled && _positionInfo.ManualCloseFreezeTime > 0)
             {
-                // Despite its name, localTime is server time.
-                DateTime localTime = DateTime.UtcNow.AddSeconds(_serverTimeDiff);
-                if ((localTime - _positionInfo.OpenTime).TotalSeconds < _positionInfo.ManualCloseFreezeTime ||
-                    (_positionInfo.ExpireTime - localTime).TotalSeconds < _positionInfo.ManualCloseFreezeTime)
+                DateTime serverTime = DateTime.UtcNow.AddSeconds(_serverTimeDiff);
+                if ((serverTime - _positionInfo.OpenTime).TotalSeconds < _positionInfo.ManualCloseFreezeTime ||
+                    (_positionInfo.ExpireTime - serverTime).TotalSeconds < _positionInfo.ManualCloseFreezeTime)
                 {
                     buttonClosePosition.Visibility = Visibility.Hidden;
                     textblockWinLoss.Visibility = Visibility.Hidden;
@@ -705,11 +704,11 @@ namespace SelveRo.Launcher.Windows
                 buttonClosePosition.Visibility = Visibility.Visible;
                 textblockWinLoss.Visibility = Visibility.Visible;
 
-                // Both values are milliseconds despite their names. Their ratio is the fraction of
-                // the option's life that has passed, from 0 at open to 1 at expiry.
-                double timerangeInSeconds = (DateTime.UtcNow.AddSeconds(_serverTimeDiff) - _positionInfo.OpenTime).TotalMilliseconds;
-                double timeIntervalInSeconds = (_positionInfo.ExpireTime - _positionInfo.OpenTime).TotalMilliseconds;
-                double half = timerangeInSeconds / timeIntervalInSeconds;
+                // Their ratio is the fraction of the option's life that has passed, from 0 at open
+                // to 1 at expiry.
+                double elapsedMilliseconds = (DateTime.UtcNow.AddSeconds(_serverTimeDiff) - _positionInfo.OpenTime).TotalMilliseconds;
+                double lifetimeMilliseconds = (_positionInfo.ExpireTime - _positionInfo.OpenTime).TotalMilliseconds;
+                double elapsedFraction = elapsedMilliseconds / lifetimeMilliseconds;
 
                 bool? state = GetPositionWinState();
                 if (state == true)
@@ -717,7 +716,7 @@ namespace SelveRo.Launcher.Windows
                     // When winning, the payout grows with elapsed time, minus the fee. Example:
                     // stake 100, profit 80%, halfway through: 40 − 5 = 35. Below zero the button
                     // is disabled.
-                    double cost = _positionInfo.Volume * _positionInfo.ProfitPercent / 100.0 * half;
+                    double cost = _positionInfo.Volume * _positionInfo.ProfitPercent / 100.0 * elapsedFraction;
                     double closeCommissionValue = _positionInfo.Volume * _positionInfo.ManualCloseCommissionPercent / 100.0;
                     cost -= closeCommissionValue;
 
@@ -735,12 +734,12 @@ namespace SelveRo.Launcher.Windows
                 }
                 else
                 {
-                    // equality is what the client keeps on a loss. Example: stake 100 with
+                    // initialLoss is what the client keeps on a loss. Example: stake 100 with
                     // LossPercent 10 gives 90. Halfway through with a 5% fee the cost is 45 + 5 =
                     // 50. This is shown because it is not above 90.
-                    double equality = _positionInfo.Volume - _positionInfo.Volume * _positionInfo.LossPercent / 100.0;
-                    double cost = equality * half + _positionInfo.Volume * _positionInfo.ManualCloseCommissionPercent / 100.0;
-                    if (cost > equality)
+                    double initialLoss = _positionInfo.Volume - _positionInfo.Volume * _positionInfo.LossPercent / 100.0;
+                    double cost = initialLoss * elapsedFraction + _positionInfo.Volume * _positionInfo.ManualCloseCommissionPercent / 100.0;
+                    if (cost > initialLoss)
                     {
                         buttonClosePosition.IsEnabled = false;
                         textblockWinLoss.Text = String.Empty;
@@ -896,7 +895,7 @@ namespace SelveRo.Launcher.Windows
 
         private void ProcessInitializePositionError(Exception ex)
         {
-            MessageBox.Show((Window)this,
+            MessageBox.Show(this,
                 ex.Message,
                 Strings.GEN_Error,
                 MessageBoxButton.OK,
@@ -945,7 +944,7 @@ namespace SelveRo.Launcher.Windows
                         }
                         else
                         {
-                            MessageBox.Show((Window)this,
+                            MessageBox.Show(this,
                                 errorMessage,
                                 Strings.GEN_Error,
                                 MessageBoxButton.OK,
