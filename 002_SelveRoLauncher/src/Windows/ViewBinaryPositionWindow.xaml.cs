@@ -102,8 +102,7 @@ namespace SelveRo.Launcher.Windows
         {
             if (_positionInfo != null)
             {
-                DateTime serverTime = DateTime.UtcNow;
-                int secondsToClose = (int)(_positionInfo.ExpireTime - serverTime).TotalSeconds;
+                int secondsToClose = (int)(_positionInfo.ExpireTime - DateTime.UtcNow).TotalSeconds;
                 
                 // Moves the local countdown onto server time. Example: expiry 60 s ahead by the
                 // local clock with the server 2 s ahead gives 58 s left.
@@ -319,10 +318,10 @@ namespace SelveRo.Launcher.Windows
 
                             roundProgress.TotalSeconds = (int)(_positionInfo.ExpireTime - _positionInfo.OpenTime).TotalSeconds;
                             // Same server-corrected countdown as in RefreshUI_Tick.
-                            int currentSeconds = (int)(_positionInfo.ExpireTime - DateTime.UtcNow).TotalSeconds - _serverTimeDiff;
-                            if (currentSeconds >= 0)
+                            int secondsToClose = (int)(_positionInfo.ExpireTime - DateTime.UtcNow).TotalSeconds - _serverTimeDiff;
+                            if (secondsToClose >= 0)
                             {
-                                roundProgress.CurrentSeconds = roundProgress.TotalSeconds - currentSeconds;
+                                roundProgress.CurrentSeconds = roundProgress.TotalSeconds - secondsToClose;
                             }
 
                             if (_positionInfo.ManualCloseMode != ManualCloseMode.Disabled)
