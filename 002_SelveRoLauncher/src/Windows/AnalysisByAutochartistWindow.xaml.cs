@@ -131,9 +131,9 @@ namespace SelveRo.Launcher.Windows
                 });
         }
 
-        bool FilterAnalytics(object obj)
+        bool FilterAnalytics(object item)
         {
-            var info = (AutochartistAnalyticsModel)obj;
+            var info = (AutochartistAnalyticsModel)item;
 
             // IsChecked is a nullable bool, so it is compared with true; an indeterminate checkbox
             // counts as unchecked.
