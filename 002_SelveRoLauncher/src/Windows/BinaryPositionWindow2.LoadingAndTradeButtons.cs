@@ -46,11 +46,9 @@ namespace SelveRo.Launcher.Windows
             {
                 BinaryRangeExpirationInfo[] expirations = null;
 
-                Task task = Task.Run(() => {
+                await Task.Run(() => {
                     expirations = ApplicationController.Instance.GetBinaryRangeExpirations(_symbolInfo.Symbol);
                 });
-
-                await task;
 
                 if (!IsLoaded)
                 {
@@ -60,7 +58,7 @@ namespace SelveRo.Launcher.Windows
                 // Assumes the fetch returned a non-null array; a null result throws here and is
                 // reported by the catch, leaving the combobox empty.
                 _rangeExpirations = new ObservableCollection<BinaryExpirationModel>(expirations
-                    .Select<BinaryRangeExpirationInfo, BinaryExpirationModel>(exp => new BinaryExpirationModel(exp)));
+                    .Select(exp => new BinaryExpirationModel(exp)));
 
                 comboboxExpiration.ItemsSource = _rangeExpirations;
                 // Index 0 is a default; the previously chosen period, if it still exists, replaces
@@ -73,7 +71,7 @@ namespace SelveRo.Launcher.Windows
                 EnableTradeButton(buttonBuyRange, true);
 
                 BinaryExpirationModel prevExpiration = _rangeExpirations
-                    .FirstOrDefault<BinaryExpirationModel>(exp => exp.PeriodSeconds == prevSelectedPeriod);
+                    .FirstOrDefault(exp => exp.PeriodSeconds == prevSelectedPeriod);
 
                 if (prevExpiration != null)
                 {
@@ -93,10 +91,9 @@ namespace SelveRo.Launcher.Windows
 
             try
             {
-                Task task = Task.Run(() => {
+                await Task.Run(() => {
                     accountInfo = ApplicationController.Instance.GetAccountInfo();
                 });
-                await task;
 
                 if (IsLoaded && accountInfo != null)
                 {
@@ -130,7 +127,7 @@ namespace SelveRo.Launcher.Windows
                 BinaryExpirationInfo[] binaryExpirations = null;
                 BinaryRangeExpirationInfo[] rangeExpirations = null;
 
-                Task task = Task.Run(() => {
+                await Task.Run(() => {
                     binaryExpirations = ApplicationController.Instance.GetBinaryExpirations(_symbolInfo.Symbol);
 
                     if (_rangeExpirations != null)
@@ -138,8 +135,6 @@ namespace SelveRo.Launcher.Windows
                         rangeExpirations = ApplicationController.Instance.GetBinaryRangeExpirations(_symbolInfo.Symbol);
                     }
                 });
-
-                await task;
 
                 // The window may have closed during the background fetch; touching its controls
                 // after that would act on a dead view.
@@ -159,12 +154,12 @@ namespace SelveRo.Launcher.Windows
                     // Only expirations with an empty ExpirationGuid go into the rolling list;
                     // entries carrying a Guid are kept only through _allSymbolExpirations.
                     List<BinaryExpirationInfo> newExpirations = binaryExpirations
-                        .Where<BinaryExpirationInfo>(exp => exp.ExpirationGuid == Guid.Empty)
-                        .ToList<BinaryExpirationInfo>();
+                        .Where(exp => exp.ExpirationGuid == Guid.Empty)
+                        .ToList();
 
                     // Iterate over a snapshot because items are removed from _binaryExpirations
                     // inside the loop, which would break enumeration of the live collection.
-                    BinaryExpirationModel[] existExpirations = _binaryExpirations.ToArray<BinaryExpirationModel>();
+                    BinaryExpirationModel[] existExpirations = _binaryExpirations.ToArray();
 
                     foreach (BinaryExpirationModel expirationModel in existExpirations)
                     {
@@ -172,7 +167,7 @@ namespace SelveRo.Launcher.Windows
                         // in place, so the bound combobox keeps its selected object instead of
                         // losing it on refresh.
                         BinaryExpirationInfo exp = newExpirations
-                        .FirstOrDefault<BinaryExpirationInfo>(e => {
+                        .FirstOrDefault(e => {
                             return e.PeriodSeconds == expirationModel.PeriodSeconds;
                         });
 
@@ -212,14 +207,14 @@ namespace SelveRo.Launcher.Windows
 
                 if(rangeExpirations != null)
                 {
-                    List<BinaryRangeExpirationInfo> newRangeExpirations = rangeExpirations.ToList<BinaryRangeExpirationInfo>();
+                    List<BinaryRangeExpirationInfo> newRangeExpirations = rangeExpirations.ToList();
 
-                    BinaryExpirationModel[] existRangesExpirations = _rangeExpirations.ToArray<BinaryExpirationModel>();
+                    BinaryExpirationModel[] existRangesExpirations = _rangeExpirations.ToArray();
 
                     foreach (BinaryExpirationModel expirationModel in existRangesExpirations)
                     {
                         BinaryRangeExpirationInfo exp = newRangeExpirations
-                        .FirstOrDefault<BinaryRangeExpirationInfo>(e => {
+                        .FirstOrDefault(e => {
                             return e.PeriodSeconds == expirationModel.PeriodSeconds;
                         });
 
@@ -265,11 +260,9 @@ namespace SelveRo.Launcher.Windows
             {
                 BinaryPositionType[] positionTypes = null;
 
-                Task task = Task.Run(() => {
+                await Task.Run(() => {
                     positionTypes = ApplicationController.Instance.GetBinaryPositionTypes(_symbolInfo.Symbol);
                 });
-
-                await task;
 
                 if (!IsLoaded)
                 {
