@@ -37,9 +37,9 @@ namespace SelveRo.Launcher
         private void DeleteAppUpdates()
 		{
             RegistryKey oRegistryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
-            string regvalueNames = oRegistryKey.GetValue("ProfilesDirectory") as string;
+            string profilesDirectory = oRegistryKey.GetValue("ProfilesDirectory") as string;
             oRegistryKey.Close();
-            string[] profileLst = Directory.GetDirectories(regvalueNames);
+            string[] profileLst = Directory.GetDirectories(profilesDirectory);
             string profPath;
 			foreach (string p in profileLst) 
 			{
