@@ -73,10 +73,10 @@ namespace SelveRo.Launcher
 					}
 					// Assumes the first six characters are the currency pair, so suffixed names
 					// like EURUSDm are reduced to EURUSD.
-					string text = (matPosition.Symbol.Length > 6) ? matPosition.Symbol.Substring(0, 6) : matPosition.Symbol;
-					if (!text.EndsWith(this._accountCurrency))
+					string currencyPair = (matPosition.Symbol.Length > 6) ? matPosition.Symbol.Substring(0, 6) : matPosition.Symbol;
+					if (!currencyPair.EndsWith(this._accountCurrency))
 					{
-						string secondCurrency = text.Substring(text.Length - 3, 3);
+						string secondCurrency = currencyPair.Substring(currencyPair.Length - 3, 3);
 						double convertion = 0.0;
 						// Direct quote, e.g. GBP to USD via GBPUSD bid; the inverse quote, e.g.
 						// USDJPY, is inverted as 1 / bid.

@@ -99,7 +99,7 @@ namespace SelveRo.Launcher.Model
 		{
 			get
 			{
-				return new double?(this._totalProfit);
+				return this._totalProfit;
 			}
 		}
 
