@@ -17,13 +17,13 @@ namespace CrtImplementationDetails
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool flag = false;
+            bool lockTaken = false;
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                // The ref flag records whether the lock was taken, so the finally block releases
+                // The ref argument records whether the lock was taken, so the finally block releases
                 // it only when it is held.
-                Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+                Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
                 // Prepares the handler ahead of time so it can run inside the constrained region
                 // at unload.
                 RuntimeHelpers.PrepareDelegate(handler);
@@ -31,7 +31,7 @@ namespace CrtImplementationDetails
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(ModuleUninitializer.@lock);
                 }
@@ -49,24 +49,22 @@ namespace CrtImplementationDetails
         [SecuritySafeCritical]
         private ModuleUninitializer()
         {
-            EventHandler value = new EventHandler(this.SingletonDomainUnload);
-            AppDomain currentDomain = AppDomain.CurrentDomain;
+            EventHandler handler = new EventHandler(this.SingletonDomainUnload);
             // Subscribing to both DomainUnload and ProcessExit covers domain unload and process
             // exit alike.
-            currentDomain.DomainUnload += value;
-            AppDomain currentDomain2 = AppDomain.CurrentDomain;
-            currentDomain2.ProcessExit += value;
+            AppDomain.CurrentDomain.DomainUnload += handler;
+            AppDomain.CurrentDomain.ProcessExit += handler;
         }
 
         [SecurityCritical]
         [PrePrepareMethod]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            bool flag = false;
+            bool lockTaken = false;
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+                Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
                 // Stack enumeration runs from the newest push to the oldest, so teardown is the
                 // reverse of registration order.
                 foreach (EventHandler eventHandler in this)
@@ -76,7 +74,7 @@ namespace CrtImplementationDetails
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(ModuleUninitializer.@lock);
                 }
